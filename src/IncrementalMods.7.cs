@@ -620,7 +620,7 @@ namespace ElvaLio
                 if (!duplicated) return 0;
                 // Without an owned set, fall back to the installed manifest,
                 // leaving out items served by Steam.
-                string manifestPath = SafePath(root, ".chadtopia-installed.json");
+                string manifestPath = SafePath(root, ".valtario-installed.json");
                 if (!File.Exists(manifestPath)) return 0;
                 owned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
                 SteamServedRecord steamCancelled = ReadSteamOwnership(root);

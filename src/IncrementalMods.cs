@@ -13,9 +13,9 @@ namespace ElvaLio
 {
     public static partial class IncrementalMods
     {
-        public const string FallbackOrigin = "https://mods-mirror.example/";
+        public const string FallbackOrigin = "https://mirror.valtario.example/";
         public const string FallbackBase = FallbackOrigin + "valtario/";
-        public const string ProductionBase = "https://mods.play-server.example/valtario/";
+        public const string ProductionBase = "https://mods.valtario.example/valtario/";
         public const string ManifestUrl = FallbackBase + "manifest.json";
         private const string FullPackUrl = "https://mods-mirror.example/zomchad-mods.zip";
         private const long FullPackSize = 17987915286L;
@@ -40,10 +40,10 @@ namespace ElvaLio
         public const string DefaultModsSidecar = "default.txt.valtario-menu";
         public const string DefaultModsCleanStub = "VERSION = 1,\n\nmods\n{\n}\n";
         public const string DefaultModsBackupSuffix = ".player-sp-backup";
-        public const string PzoptReleasesUrl = "https://api.github.com/repos/example-owner/PZ_Optimization/releases?per_page=50";
+        public const string PzoptReleasesUrl = "https://api.github.com/repos/xD3I/PZ_Optimization/releases?per_page=50";
         public const string PzoptBuildInfoSha256 = "db372018c65759e7b0bc0157dbc76a2f0a40a9f6b45c4879c55860cbe1cb5c7e";
-        public const string PzoptDirectUrl = "https://mods.play-server.example/valtario/pzopt-4a0e9546ec-classes.zip";
-        public const string PzoptDirectFallbackUrl = "https://mods-mirror.example/valtario/pzopt-4a0e9546ec-classes.zip";
+        public const string PzoptDirectUrl = "https://mods.valtario.example/valtario/pzopt-4a0e9546ec-classes.zip";
+        public const string PzoptDirectFallbackUrl = "https://mirror.valtario.example/valtario/pzopt-4a0e9546ec-classes.zip";
         public const string PzoptDirectSha256 = "2bcd0e01a3ac66856fae137ff1dbda66c8397375da781e7a6ed67fe2b9d6590d";
         public const long PzoptDirectSize = 67396006L;
         public const long PzoptZipMaxBytes = 80L * 1024 * 1024;
@@ -97,7 +97,11 @@ namespace ElvaLio
         public const string ConsoleUploadUrl = "https://play-server.example/console-record";
         public const int ConsoleUploadMaxBytes = 4 * 1024 * 1024;
         public const long ConsoleOriginalMaxBytes = 512L * 1024 * 1024;
+#if STANDIN
+        public const string ConsoleMacKeyHex = StandInKeys.ConsoleMacKeyHex;
+#else
         public const string ConsoleMacKeyHex = "<console-mac-key-hex>";
+#endif
         public const long LauncherLogLimit = 3L * 1024 * 1024;
         public const int ConsoleFirstSendMinutes = 5;
         public const int ConsoleSecondSendMinutes = 10;
@@ -128,8 +132,12 @@ namespace ElvaLio
         private const int HashThreads = 4;
         public const string SteamSignInText = "Steam is not signed in yet. Open Steam, wait until you are signed in, and press Play again.";
         public const string ModsTreeFile = ".valtario-play-check.txt";
-        public const string ReleaseUrl = "https://mods-mirror.example/valtario/release.json";
+        public const string ReleaseUrl = "https://mirror.valtario.example/valtario/release.json";
+#if STANDIN
+        internal const string ReleasePublicKey = StandInKeys.ReleasePublicKey;
+#else
         internal const string ReleasePublicKey = "<RSAKeyValue><Modulus>4LIUgR6t/WU+SpOpesuSmLsPTYscw4G8q4NPyzFJE1GIiYTtRdOeN4F2zt2YAhCpw+q71NIxqfYBugtFbppiZUUD8ENCJAeDTgXhkj/o3kIYWaxlBBdDJE/R1Oe/Pe/p3M/m5VJ+RLC1vluwiblOgVCxUkcGSAs1DMLGoH+Sdd3feguE/FkRZgZsgYNfH/EvIpUeWp5LibN0LdnJjbIZIfc4/3opWI2QxNF4Yltd3040My2ED2MbwB2YdwdPpcCmLuNsjWdoY8J0vZJKXbMYcEoAA8EUJwUScCMzgVL7xg5F54CtwRvg1L3qWs0B57V1AJ0Behg3yKy+wIwtEFaMFXUIhQJ5n8yKVK7Nk9j0R7AK5pCQTkYyuvbOj2Onnpab6eXHGt8cEVhzJxPU61AJ4si1BXhkfilsefTRBPOZz1pAtBb3BfEcqJ4EPvobJ398b17rXLTmjhk93y1A9Q/gTVsMtn3GvQz8BcKx4E0DsMslqteSwgrOxQPPhBlDU3f3</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>";
+#endif
         public const int MetadataAttempts = 3;
 
         public static bool? RecommendedMemoryPreference(string game)

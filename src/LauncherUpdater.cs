@@ -10,7 +10,7 @@ namespace ElvaLio
         public static string Checkpoint
         {
             get { return Path.Combine(Environment.GetFolderPath(
-                Environment.SpecialFolder.LocalApplicationData), "Chadtopia", "accepted-launcher.json"); }
+                Environment.SpecialFolder.LocalApplicationData), "Valtario", "accepted-launcher.json"); }
         }
 
         /// <summary>

@@ -65,7 +65,7 @@ public static class OptionalMedia {
         // together must not yield half of itself (spec 19.10).
         c.GameList = GamePack.FromRaw(c.games);
         return c; }
-    public static byte[] Verify(string text) { return VerifyWithKey(text, "<RSAKeyValue><Modulus>4LIUgR6t/WU+SpOpesuSmLsPTYscw4G8q4NPyzFJE1GIiYTtRdOeN4F2zt2YAhCpw+q71NIxqfYBugtFbppiZUUD8ENCJAeDTgXhkj/o3kIYWaxlBBdDJE/R1Oe/Pe/p3M/m5VJ+RLC1vluwiblOgVCxUkcGSAs1DMLGoH+Sdd3feguE/FkRZgZsgYNfH/EvIpUeWp5LibN0LdnJjbIZIfc4/3opWI2QxNF4Yltd3040My2ED2MbwB2YdwdPpcCmLuNsjWdoY8J0vZJKXbMYcEoAA8EUJwUScCMzgVL7xg5F54CtwRvg1L3qWs0B57V1AJ0Behg3yKy+wIwtEFaMFXUIhQJ5n8yKVK7Nk9j0R7AK5pCQTkYyuvbOj2Onnpab6eXHGt8cEVhzJxPU61AJ4si1BXhkfilsefTRBPOZz1pAtBb3BfEcqJ4EPvobJ398b17rXLTmjhk93y1A9Q/gTVsMtn3GvQz8BcKx4E0DsMslqteSwgrOxQPPhBlDU3f3</Modulus><Exponent>AQAB</Exponent></RSAKeyValue>"); }
+    public static byte[] Verify(string text) { return VerifyWithKey(text, IncrementalMods.ReleasePublicKey); }
     internal static byte[] VerifyWithKey(string text, string publicKey) { if (text == null || text.Length > 3145728) throw new IOException("Invalid signed media catalogue.");
         IncrementalMods.SignedEnvelope env = new JavaScriptSerializer { MaxJsonLength = 3145728, RecursionLimit = 5 }.Deserialize<IncrementalMods.SignedEnvelope>(text); if (env == null || env.payload == null || env.signature == null) throw new IOException("Missing media signature.");
         // 384 bytes is the signature length for a 3072-bit RSA key.
