@@ -59,7 +59,7 @@ namespace ElvaLio
             sendLog.Text = "Send launcher log"; sendLog.SetBounds(550, 97, 160, 32); sendLog.Click += delegate { SendLauncherLog(); }; page.Controls.Add(sendLog);
             status.SetBounds(12, 136, 818, 42); status.AutoEllipsis = true; page.Controls.Add(status);
             progress.SetBounds(12, 180, 818, 10); page.Controls.Add(progress);
-            logBox.SetBounds(12, 198, 818, 390); logBox.Multiline = true; logBox.ReadOnly = true; logBox.ScrollBars = ScrollBars.Both;
+            logBox.SetBounds(12, 198, 812, 390); logBox.Multiline = true; logBox.ReadOnly = true; logBox.ScrollBars = ScrollBars.Both;
             logBox.WordWrap = false; logBox.Font = new Font(FontFamily.GenericMonospace, 9F);
             logBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right; page.Controls.Add(logBox);
 
@@ -79,7 +79,12 @@ namespace ElvaLio
         private void Log(string line)
         {
             IncrementalMods.WriteLauncherLog(zomboid, line);
-            Ui(delegate { logBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + line + Environment.NewLine); });
+            Ui(delegate
+            {
+                logBox.AppendText(DateTime.Now.ToString("HH:mm:ss") + "  " + line + Environment.NewLine);
+                logBox.SelectionStart = logBox.TextLength;
+                logBox.ScrollToCaret();
+            });
         }
 
         private void Status(string text, int percent)
@@ -112,7 +117,7 @@ namespace ElvaLio
                 Log("Project Zomboid was not found in the Steam libraries. Choose the game folder.");
                 ChooseGame();
             }
-            ShowInstallation();
+            ShowInstallation(true);
             if (PlayUpdate.Restarted) Play();
         }
 
@@ -183,11 +188,11 @@ namespace ElvaLio
             RefreshOptimizations();
         }
 
-        private void ShowInstallation()
+        private void ShowInstallation(bool withStatus)
         {
             IncrementalMods.InstallationKind kind = IncrementalMods.InspectInstallation(zomboid);
             play.Text = kind == IncrementalMods.InstallationKind.Missing ? "Install" : "Play";
-            if (!busy) Status(kind == IncrementalMods.InstallationKind.Missing ? "The server's mods are not installed yet. Press Install."
+            if (withStatus) Status(kind == IncrementalMods.InstallationKind.Missing ? "The server's mods are not installed yet. Press Install."
                 : kind == IncrementalMods.InstallationKind.NeedsVerification ? "The server's mods will be checked when you press Play."
                 : "Ready to play.", 0);
         }
@@ -215,7 +220,7 @@ namespace ElvaLio
                 {
                     busy = false;
                     play.Enabled = removeMods.Enabled = sendLog.Enabled = choose.Enabled = true;
-                    ShowInstallation();
+                    ShowInstallation(false);
                     RefreshOptimizations();
                 });
             });
