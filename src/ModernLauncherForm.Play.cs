@@ -17,7 +17,8 @@ namespace ElvaLio
             bool native = workshop.Checked;
             Run("Play", delegate
             {
-                if (PlayUpdate.Before(this, PlayUpdate.StateDirectory(), PlayUpdate.Restarted))
+                if (PlayUpdate.Before(new UpdateSteps(Application.ExecutablePath, delegate(string text) { Status(text, 0); }, Log),
+                    PlayUpdate.StateDirectory(), PlayUpdate.Restarted))
                 {
                     Ui(Close);
                     return;
@@ -42,7 +43,12 @@ namespace ElvaLio
         {
             if (native) { IncrementalMods.SyncNative(zomboid, game, Status, Log); return; }
             IncrementalMods.InstallationKind kind = IncrementalMods.InspectInstallation(zomboid);
-            if (IncrementalMods.MatchesCurrentRelease(zomboid, Status, Log)) IncrementalMods.CleanupsSkipped(zomboid, Log);
+            if (IncrementalMods.MatchesCurrentRelease(zomboid, Status, Log))
+            {
+                if (IncrementalMods.CleanupsSkipped(zomboid, Log)) return;
+                // Something in the mods folder changed since the last check: every file is compared again.
+                IncrementalMods.Sync(zomboid, Status, Log);
+            }
             else if (kind == IncrementalMods.InstallationKind.NeedsVerification) IncrementalMods.Sync(zomboid, Status, Log);
             else IncrementalMods.SyncChanged(zomboid, Status, Log);
         }

@@ -12,7 +12,7 @@ using Microsoft.Win32;
 namespace ElvaLio
 {
     // The launcher's main window: the Play page with its log, and the Optimizations page.
-    public sealed partial class ModernLauncherForm : Form, PlayUpdate.IPlaySteps
+    public sealed partial class ModernLauncherForm : Form
     {
         private readonly string zomboid = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.UserProfile), "Zomboid");
         private string game;
@@ -276,13 +276,26 @@ namespace ElvaLio
             });
         }
 
-        // --- Launcher update at Play ----------------------------------------------
+        /// <summary>
+        /// The launcher update before Play: the signed launcher release against the running file,
+        /// staged beside it and started with the play flag.
+        /// </summary>
+        internal class UpdateSteps : PlayUpdate.IPlaySteps
+        {
+            private readonly string exe;
+            private readonly Action<string> status, log;
 
-        bool PlayUpdate.IPlaySteps.Check(out string sha, out int size) { return IncrementalMods.TryReadLauncherVersion(out sha, out size, PlayUpdate.CheckTimeoutMs); }
-        bool PlayUpdate.IPlaySteps.IsCurrent(string sha) { return IncrementalMods.Hash(Application.ExecutablePath) == sha; }
-        string PlayUpdate.IPlaySteps.Stage(string sha, int size) { return IncrementalMods.InstallLauncherUpdate(Application.ExecutablePath, sha, size); }
-        void PlayUpdate.IPlaySteps.Restart(string staged) { IncrementalMods.StartStagedLauncher(staged, true); }
-        void PlayUpdate.IPlaySteps.Status(string text) { Status(text, 0); }
-        void PlayUpdate.IPlaySteps.Log(string text) { Log(text); }
+            public UpdateSteps(string exe, Action<string> status, Action<string> log)
+            {
+                this.exe = exe; this.status = status; this.log = log;
+            }
+
+            public virtual bool Check(out string sha, out int size) { return IncrementalMods.TryReadLauncherVersion(out sha, out size, PlayUpdate.CheckTimeoutMs); }
+            public bool IsCurrent(string sha) { return IncrementalMods.Hash(exe) == sha; }
+            public virtual string Stage(string sha, int size) { return IncrementalMods.InstallLauncherUpdate(exe, sha, size); }
+            public virtual void Restart(string staged) { IncrementalMods.StartStagedLauncher(staged, true); }
+            public void Status(string text) { status(text); }
+            public void Log(string text) { log(text); }
+        }
     }
 }
