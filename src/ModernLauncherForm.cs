@@ -250,8 +250,8 @@ namespace ElvaLio
                     : code == 0 ? "Launcher log: nothing new to send."
                     : code == 200 || code == 204 ? "Launcher log sent."
                     : "Launcher log not sent: " + IncrementalMods.LogUploadFailedText(code) + ".";
+                // Shown, not logged: a line in the launcher log would be new content for the next send.
                 Status(text, 100);
-                Log(text);
             });
         }
 

@@ -56,7 +56,13 @@ echo "127.0.0.1 $hosts # valtario-standin" >> /etc/hosts
 
 python3 "$top/stubs/standin_server.py" --data "$work/data" --game "$game" --cert "$tls/server.crt" --key "$tls/server.key" \
   > "$work/server.log" 2>&1 & server_pid=$!
-cleanup() { kill "$server_pid" "$steam_pid" 2>/dev/null || true; sed -i '/# valtario-standin$/d' /etc/hosts; }
+launcher=
+cleanup() {
+  [ -z "$launcher" ] || kill "$launcher" 2>/dev/null || true
+  pkill -f "^[^ ]*mono[^ ]* $work/bin/LandaVel\.exe" 2>/dev/null || true
+  kill "$server_pid" "$steam_pid" 2>/dev/null || true
+  sed -i '/# valtario-standin$/d' /etc/hosts
+}
 trap cleanup EXIT
 trap 'exit 130' INT TERM
 sleep 1
@@ -64,6 +70,7 @@ sleep 1
 export HOME=$home MONO_IOMAP=all
 echo "Stand-ins up: game $game, home $home, server log $work/server.log, uploads $work/received"
 # A launcher that updates itself exits and its staged copy takes over, so wait for that one too.
-run='mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* .*LandaVel\.exe" >/dev/null; do sleep 1; done'
-if [ -n "${DISPLAY:-}" ]; then bash -c "$run" "$work/bin/LandaVel.exe" "$@"
-else xvfb-run -a -s "-screen 0 1280x800x24" bash -c "$run" "$work/bin/LandaVel.exe" "$@"; fi
+run='mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* $0" >/dev/null; do sleep 1; done'
+if [ -n "${DISPLAY:-}" ]; then bash -c "$run" "$work/bin/LandaVel.exe" "$@" & launcher=$!
+else xvfb-run -a -s "-screen 0 1280x800x24" bash -c "$run" "$work/bin/LandaVel.exe" "$@" & launcher=$!; fi
+wait "$launcher"
