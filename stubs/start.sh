@@ -19,7 +19,7 @@ if [ ${#need[@]} -gt 0 ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractiv
 
 dotnet build "$top/src/LandaVel.csproj" -p:StandIn=true -o "$work/bin" -nologo -v quiet
 [ -d "$work/data" ] || cp -r "$top/stubs/standin" "$work/data"
-[ -f "$work/data/publish/LandaVel.exe" ] || { mkdir -p "$work/data/publish"; cp "$work/bin/LandaVel.exe" "$work/data/publish/"; }
+mkdir -p "$work/data/publish"; cp "$work/bin/LandaVel.exe" "$work/data/publish/"
 
 # Steam: a library with the game, and Mono's registry values for a signed-in user.
 steam=$work/steam
