@@ -14,6 +14,7 @@ command -v mono >/dev/null || need+=(mono-devel)
 command -v xvfb-run >/dev/null || need+=(xvfb xauth)
 [ -e /usr/lib/libgdiplus.so ] || need+=(libgdiplus)
 command -v openssl >/dev/null || need+=(openssl)
+command -v gcc >/dev/null || need+=(gcc)
 command -v cert-sync >/dev/null || need+=(ca-certificates-mono)
 if [ ${#need[@]} -gt 0 ]; then apt-get update -qq; DEBIAN_FRONTEND=noninteractive apt-get install -y -qq "${need[@]}" >/dev/null; fi
 
@@ -28,6 +29,8 @@ mkdir -p "$game" "$steam/steamapps/workshop/content/108600"
 printf '"libraryfolders"\n{\n\t"0"\n\t{\n\t\t"path"\t\t"%s"\n\t}\n}\n' "$steam" > "$steam/steamapps/libraryfolders.vdf"
 cp -n "$top/stubs/game/ProjectZomboid64.json" "$game/"
 cp "$top/stubs/game/ProjectZomboid64.exe" "$game/"
+gcc -shared -fPIC -O2 -o "$game/steam_api64.dll" "$top/stubs/steam/steam_api.c" -ldl -lpthread
+gcc -shared -fPIC -O2 -o "$work/libkernel32.so" "$top/stubs/steam/kernel32.c" -ldl
 python3 -c 'import sys, zipfile; zipfile.ZipFile(sys.argv[1], "w").write(sys.argv[2], "zombie/GitVersion.class")' "$game/projectzomboid.jar" "$top/stubs/game/GitVersion.class"
 home=$work/home
 mkdir -p "$home/Zomboid"
@@ -67,7 +70,8 @@ trap cleanup EXIT
 trap 'exit 130' INT TERM
 sleep 1
 
-export HOME=$home MONO_IOMAP=all
+export HOME=$home MONO_IOMAP=all LD_PRELOAD=$work/libkernel32.so
+export STANDIN_WORKSHOP_FETCH="python3 $top/stubs/steam/workshop_fetch.py --ca $tls/ca.crt"
 echo "Stand-ins up: game $game, home $home, server log $work/server.log, uploads $work/received"
 # A launcher that updates itself exits and its staged copy takes over, so wait for that one too.
 run='mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* $0" >/dev/null; do sleep 1; done'
