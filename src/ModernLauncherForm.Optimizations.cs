@@ -55,7 +55,7 @@ namespace ElvaLio
             texCache.Text = "Use the texture cache"; texCache.SetBounds(12, y + 24, 300, 24);
             texCache.CheckedChanged += delegate { Change(delegate { IncrementalMods.SetTexCache(zomboid, texCache.Checked); return null; }); };
             page.Controls.Add(texCache);
-            page.Controls.Add(new Label { Text = IncrementalMods.TexCacheWarning, Location = new Point(12, y + 50), Size = new Size(810, 40) });
+            page.Controls.Add(new Label { Text = IncrementalMods.TexCacheWarning, Location = new Point(12, y + 50), Size = new Size(800, 40) });
             texCacheSize.SetBounds(12, y + 94, 400, 22); page.Controls.Add(texCacheSize);
             Button clearTex = new Button { Text = "Clear" };
             clearTex.SetBounds(420, y + 90, 90, 28);

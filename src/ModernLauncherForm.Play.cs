@@ -23,7 +23,6 @@ namespace ElvaLio
                     Ui(Close);
                     return;
                 }
-                PlayUpdate.Restarted = false;
                 Status("Checking Steam...", 0);
                 if (IncrementalMods.WaitForSteamSignIn(IncrementalMods.SteamSignInState, 20000,
                     delegate { Status("Waiting for Steam to sign in...", 0); }, Thread.Sleep) == 0)
