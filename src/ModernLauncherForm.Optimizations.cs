@@ -43,8 +43,9 @@ namespace ElvaLio
                 Change(delegate
                 {
                     string[] removed = Optimizations.Reset(zomboid);
-                    return removed.Length == 0 ? "Reset: every optimization was already at its default."
-                        : "Reset: removed " + string.Join(", ", removed) + ".";
+                    string texture = IncrementalMods.ResetTexCache(zomboid) ? " The texture cache is back to automatic." : "";
+                    return (removed.Length == 0 ? "Reset: every optimization was already at its default."
+                        : "Reset: removed " + string.Join(", ", removed) + ".") + texture;
                 });
             };
             page.Controls.Add(reset);
