@@ -59,9 +59,8 @@ namespace ElvaLio
             sendLog.Text = "Send launcher log"; sendLog.SetBounds(550, 97, 160, 32); sendLog.Click += delegate { SendLauncherLog(); }; page.Controls.Add(sendLog);
             status.SetBounds(12, 136, 818, 42); status.AutoEllipsis = true; page.Controls.Add(status);
             progress.SetBounds(12, 180, 818, 10); page.Controls.Add(progress);
-            logBox.SetBounds(12, 198, 812, 390); logBox.Multiline = true; logBox.ReadOnly = true; logBox.ScrollBars = ScrollBars.Both;
-            logBox.WordWrap = false; logBox.Font = new Font(FontFamily.GenericMonospace, 9F);
-            logBox.Anchor = AnchorStyles.Top | AnchorStyles.Bottom | AnchorStyles.Left | AnchorStyles.Right; page.Controls.Add(logBox);
+            logBox.SetBounds(12, 198, 812, 400); logBox.Multiline = true; logBox.ReadOnly = true; logBox.ScrollBars = ScrollBars.Both;
+            logBox.WordWrap = false; logBox.Font = new Font(FontFamily.GenericMonospace, 9F); page.Controls.Add(logBox);
 
             IncrementalMods.Trace = Log;
             Shown += delegate { Start(); };
