@@ -4,7 +4,8 @@ mirrors, play-server.example, the media and game pack hosts, api.github.com and 
 
 One HTTPS server on 127.0.0.1:443; the start script maps the host names to this machine and trusts
 its certificate. Every answer is computed from the files under --data (a copy of stubs/standin/):
-  mods/<id>/...        one sample mod per Workshop id; its files are the archive's entries
+  mods/<id>/...        one sample mod per Workshop id; its files are the archive's entries (and,
+                       under mods/, the full pack's)
   media/<id>/          title.txt (key=value) with video.cmv and audio.ogg; media/version holds the
                        catalogue version
   games/<folder>/...   game pack files per console folder (nes, gameboy, ...)
@@ -201,6 +202,10 @@ class Handler(BaseHTTPRequestHandler):
                 if m:
                     archive = release()[2].get((m.group(1), m.group(2)))
                     return self.ranged(archive, head, '"%s"' % m.group(2)) if archive else self.send(404)
+                if path == "/zomchad-mods.zip":
+                    files = files_under(os.path.join(args.data, "mods"))
+                    full = mod_archive([("mods/" + p.split("/", 1)[1], d) for p, d in files])
+                    return self.ranged(full, head, '"%s"' % sha256(full))
                 m = re.match(r"^/modpack/chunks/([0-9a-f]{64})$", path)
                 if m:
                     chunk = release()[3].get(m.group(1))
