@@ -11,7 +11,7 @@ hosts="mods.valtario.example mirror.valtario.example mod-archives.example mods.m
 
 need=()
 command -v mono >/dev/null || need+=(mono-devel)
-command -v xvfb-run >/dev/null || need+=(xvfb xauth)
+command -v Xvfb >/dev/null || need+=(xvfb)
 [ -e /usr/lib/libgdiplus.so ] || need+=(libgdiplus)
 command -v openssl >/dev/null || need+=(openssl)
 command -v gcc >/dev/null || need+=(gcc)
@@ -59,11 +59,11 @@ echo "127.0.0.1 $hosts # valtario-standin" >> /etc/hosts
 
 python3 "$top/stubs/standin_server.py" --data "$work/data" --game "$game" --cert "$tls/server.crt" --key "$tls/server.key" \
   > "$work/server.log" 2>&1 & server_pid=$!
-launcher=
+launcher= xvfb=
 cleanup() {
   [ -z "$launcher" ] || kill "$launcher" 2>/dev/null || true
   pkill -f "^[^ ]*mono[^ ]* $work/bin/LandaVel\.exe" 2>/dev/null || true
-  kill "$server_pid" "$steam_pid" 2>/dev/null || true
+  kill "$server_pid" "$steam_pid" $xvfb 2>/dev/null || true
   sed -i '/# valtario-standin$/d' /etc/hosts
 }
 trap cleanup EXIT
@@ -73,8 +73,14 @@ sleep 1
 export HOME=$home MONO_IOMAP=all LD_PRELOAD=$work/libkernel32.so
 export STANDIN_WORKSHOP_FETCH="python3 $top/stubs/steam/workshop_fetch.py --ca $tls/ca.crt"
 echo "Stand-ins up: game $game, home $home, server log $work/server.log, uploads $work/received"
+if [ -z "${DISPLAY:-}" ]; then
+  n=99; while [ -e /tmp/.X$n-lock ]; do n=$((n + 1)); done
+  Xvfb :$n -screen 0 1280x800x24 -nolisten tcp >/dev/null 2>&1 & xvfb=$!
+  export DISPLAY=:$n
+  sleep 1
+fi
+echo "Launcher on display $DISPLAY (DISPLAY=$DISPLAY import -window root shot.png takes a screenshot)"
 # A launcher that updates itself exits and its staged copy takes over, so wait for that one too.
 run='mono "$0" "$@"; while pgrep -f "^[^ ]*mono[^ ]* $0" >/dev/null; do sleep 1; done'
-if [ -n "${DISPLAY:-}" ]; then bash -c "$run" "$work/bin/LandaVel.exe" "$@" & launcher=$!
-else xvfb-run -a -s "-screen 0 1280x800x24" bash -c "$run" "$work/bin/LandaVel.exe" "$@" & launcher=$!; fi
+bash -c "$run" "$work/bin/LandaVel.exe" "$@" & launcher=$!
 wait "$launcher"
