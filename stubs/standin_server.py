@@ -21,7 +21,7 @@ HERE = os.path.dirname(os.path.abspath(__file__))
 KEY = os.path.join(HERE, "standin-release.key")
 MAC_KEY = bytes.fromhex(re.search(r'ConsoleMacKeyHex = "([0-9a-f]{64})"', open(os.path.join(HERE, "StandInKeys.cs")).read()).group(1))
 RELEASE_BASE = "https://mirror.valtario.example/valtario/"
-CHUNK = 16384
+CHUNK = 1024
 GAME_FOLDERS = {"nes": "nes", "snes": "snes", "genesis": "genesis", "gameboy": "gb", "atari2600": "atari2600"}
 args = None
 lock = threading.Lock()

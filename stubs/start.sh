@@ -3,7 +3,7 @@
 # stand-ins in .standin/ (a Steam library holding the stand-in game, a home folder with Zomboid/,
 # Mono's registry values for Steam), points the servers' host names at 127.0.0.1 with a throw-away
 # certificate, starts stubs/standin_server.py, and runs the launcher (under Xvfb when DISPLAY is not
-# set). Stopping this script stops everything it started and takes the host names back out.
+# set). Stopping this script stops everything it started and takes the host names and the CA back out.
 set -euo pipefail
 top=$(cd "$(dirname "$0")/.." && pwd)
 work=$top/.standin
@@ -65,6 +65,10 @@ cleanup() {
   pkill -f "^[^ ]*mono[^ ]* $work/bin/LandaVel\.exe" 2>/dev/null || true
   kill "$server_pid" "$steam_pid" $xvfb 2>/dev/null || true
   sed -i '/# valtario-standin$/d' /etc/hosts
+  rm -f /usr/local/share/ca-certificates/valtario-standin.crt
+  update-ca-certificates >/dev/null 2>&1 || true
+  ca=$(openssl x509 -in "$tls/ca.crt" -outform DER | sha256sum)
+  for f in /usr/share/.mono/certs/Trust/*.cer; do [ "$(sha256sum < "$f")" != "$ca" ] || rm -f "$f"; done
 }
 trap cleanup EXIT
 trap 'exit 130' INT TERM
