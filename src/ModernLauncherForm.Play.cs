@@ -1,9 +1,11 @@
 using System;
 using System.Diagnostics;
 using System.IO;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
+using Microsoft.Win32.SafeHandles;
 
 namespace ElvaLio
 {
@@ -41,14 +43,8 @@ namespace ElvaLio
         private void SyncMods(bool native)
         {
             if (native) { IncrementalMods.SyncNative(zomboid, game, Status, Log); return; }
-            IncrementalMods.InstallationKind kind = IncrementalMods.InspectInstallation(zomboid);
-            if (IncrementalMods.MatchesCurrentRelease(zomboid, Status, Log))
-            {
-                if (IncrementalMods.CleanupsSkipped(zomboid, Log)) return;
-                // Something in the mods folder changed since the last check: every file is compared again.
-                IncrementalMods.Sync(zomboid, Status, Log);
-            }
-            else if (kind == IncrementalMods.InstallationKind.NeedsVerification) IncrementalMods.Sync(zomboid, Status, Log);
+            if (IncrementalMods.InspectInstallation(zomboid) == IncrementalMods.InstallationKind.NeedsVerification) IncrementalMods.Sync(zomboid, Status, Log);
+            else if (IncrementalMods.MatchesCurrentRelease(zomboid, Status, Log)) IncrementalMods.CleanupsSkipped(zomboid, Log);
             else IncrementalMods.SyncChanged(zomboid, Status, Log);
         }
 
@@ -92,13 +88,40 @@ namespace ElvaLio
             }
             if (Optimizations.IsOn(zomboid, Optimizations.Find("DriveNotice")))
             {
-                DriveType drive = new DriveInfo(Path.GetPathRoot(Path.GetFullPath(game))).DriveType;
-                if (drive == DriveType.Removable || drive == DriveType.Network)
-                    Log("Slow drive: the game is on a " + (drive == DriveType.Network ? "network" : "removable") + " drive, so loading takes longer.");
+                string root = Path.GetPathRoot(Path.GetFullPath(game));
+                DriveType drive = new DriveInfo(root).DriveType;
+                string kind = drive == DriveType.Network ? "network" : drive == DriveType.Removable ? "removable"
+                    : drive == DriveType.Fixed && SeeksSlowly(root) ? "hard" : null;
+                if (kind != null) Log("Slow drive: the game is on a " + kind + " drive, so loading takes longer.");
             }
             foreach (string removed in LaunchGuard.Clean(launchFile, game)) Log("Launch settings: removed " + removed + ".");
             Log(ConsoleSetup.GcModeLine(launchFile, zomboid));
             Log(Optimizations.PlayLine(zomboid));
+        }
+
+        [DllImport("kernel32.dll", CharSet = CharSet.Unicode, SetLastError = true)]
+        private static extern SafeFileHandle CreateFile(string name, uint access, FileShare share, IntPtr security, FileMode mode, uint flags, IntPtr template);
+        [DllImport("kernel32.dll", SetLastError = true)]
+        private static extern bool DeviceIoControl(SafeFileHandle device, uint code, int[] query, int querySize, int[] answer, int answerSize, out int returned, IntPtr overlapped);
+
+        /// <summary>
+        /// True when the storage device under a fixed drive reports a seek penalty (a spinning
+        /// disk): IOCTL_STORAGE_QUERY_PROPERTY for StorageDeviceSeekPenaltyProperty. Where the
+        /// question cannot be asked (no rights, or Mono) the answer is false.
+        /// </summary>
+        private static bool SeeksSlowly(string root)
+        {
+            try
+            {
+                using (SafeFileHandle device = CreateFile("\\\\.\\" + root.TrimEnd('\\'), 0, FileShare.ReadWrite, IntPtr.Zero, FileMode.Open, 0, IntPtr.Zero))
+                {
+                    int[] answer = new int[3];
+                    int returned;
+                    return !device.IsInvalid && DeviceIoControl(device, 0x2D1400, new[] { 7, 0, 0 }, 12, answer, 12, out returned, IntPtr.Zero)
+                        && returned >= 9 && (answer[2] & 0xFF) != 0;
+                }
+            }
+            catch (Exception) { return false; }
         }
 
         private void Launch(string launchFile)

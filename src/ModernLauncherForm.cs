@@ -21,7 +21,6 @@ namespace ElvaLio
         private readonly Button play = new Button();
         private readonly Button removeMods = new Button();
         private readonly Button media = new Button();
-        private readonly Button gamePack = new Button();
         private readonly CheckBox workshop = new CheckBox();
         private readonly CheckBox share = new CheckBox();
         private readonly Button sendLog = new Button();
@@ -48,8 +47,6 @@ namespace ElvaLio
             removeMods.Text = "Remove mods"; removeMods.SetBounds(210, 55, 130, 32); removeMods.Click += delegate { RemoveMods(); }; page.Controls.Add(removeMods);
             media.Text = "Movies && TV..."; media.SetBounds(350, 55, 130, 32);
             media.Click += delegate { OpenDialog(delegate { return new MediaLibraryForm(game); }); }; page.Controls.Add(media);
-            gamePack.Text = "Game Pack..."; gamePack.SetBounds(490, 55, 130, 32);
-            gamePack.Click += delegate { OpenDialog(delegate { return new GamePackForm(game); }); }; page.Controls.Add(gamePack);
             workshop.Text = "Let Steam download the mods (Workshop)"; workshop.SetBounds(12, 100, 330, 26);
             workshop.Checked = File.Exists(Path.Combine(zomboid, ".valtario-native-workshop.json")); page.Controls.Add(workshop);
             share.Text = "Share diagnostic logs"; share.SetBounds(350, 100, 190, 26);
