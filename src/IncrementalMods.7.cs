@@ -407,7 +407,7 @@ namespace ElvaLio
             string tagFile = SafePath(cache, FullPackCache + ".etag");
             int idle = 0;
             // Loops until the download completes. Network and I/O failures are retried, and any
-            // other exception propagates.
+            // other exception, a lack of free space included, propagates.
             while (true)
             {
                 long before = File.Exists(archive) ? new FileInfo(archive).Length : 0;
@@ -432,8 +432,8 @@ namespace ElvaLio
                             status(string.Format("Checking download space: file {0:N0} / {1:N0}", done, total), 0);
                         }));
                         if (drive.IsReady && drive.AvailableFreeSpace < required)
-                            throw new IOException("Not enough free space for the full pack download and extraction. Free " +
-                                (required / 1073741824.0).ToString("N1") + " GB, then retry. Any partial download is saved.");
+                            throw new FatalDownloadException("Not enough free space for the full pack download and extraction. Free " +
+                                (required / 1073741824.0).ToString("N1") + " GB, then retry. Any partial download is saved.", null);
                     }
                     catch (ArgumentException) { }
                     DownloadBytes(new Item { id = "full", size = info.size, url = FullPackUrl }, archive, delegate(long bytes) {

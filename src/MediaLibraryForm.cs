@@ -76,7 +76,8 @@ namespace ElvaLio
                     download.Enabled = refresh.Enabled = remove.Enabled = true;
                     list.Enabled = gamePack.Enabled = true;
                     cancel.Enabled = false;
-                    if (error != null) message.Text = error;
+                    // A stopped job still redraws the marks of titles it finished before it stopped.
+                    if (error != null) { RefreshRows(); message.Text = error; }
                     // A close asked for during work is replayed here, now that working is false
                     // and the close is no longer refused.
                     if (closing) Close();
