@@ -1,5 +1,5 @@
 /* Stand-in for the three kernel32.dll functions the launcher's Steam Workshop mode calls
- * (SteamStatus.cs: LoadLibraryExW, GetProcAddress, FreeLibrary), over dlopen/dlsym/dlclose.
+ * (SteamWorkshopNative.cs: LoadLibraryExW, GetProcAddress, FreeLibrary), over dlopen/dlsym/dlclose.
  * Mono resolves kernel32 against its own process, so this library is preloaded (LD_PRELOAD) by
  * stubs/start.sh. Windows paths (backslashes) are turned into Linux ones. */
 #include <dlfcn.h>

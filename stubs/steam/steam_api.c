@@ -1,5 +1,5 @@
 /* Stand-in for the Steam client behind steam_api64.dll (Steam is not rebuilt here): only the flat
- * functions SteamWorkshopNative.Native looks up (SteamStatus.cs). stubs/start.sh builds it into the
+ * functions SteamWorkshopNative.Native looks up (SteamWorkshopNative.cs). stubs/start.sh builds it into the
  * stand-in game folder. Subscribing marks an item subscribed; downloading runs
  * $STANDIN_WORKSHOP_FETCH <id> <folder> (stubs/steam/workshop_fetch.py, which fetches the item's
  * archive from the stand-in server) into <library>/steamapps/workshop/content/108600/<id>, and
