@@ -570,8 +570,8 @@ namespace ElvaLio
         private static ReleaseDescriptor VerifyReleaseCore(string text, string publicKey, DateTime now, bool requireFresh) {
             // The size is bounded before any JSON parsing. The recursion limit bounds nesting
             // depth.
-            if (text == null || text.Length > LogRequestMaxBytes) throw new IOException("Invalid signed release size.");
-            JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = LogRequestMaxBytes, RecursionLimit = 8 };
+            if (text == null || text.Length > 16384) throw new IOException("Invalid signed release size.");
+            JavaScriptSerializer json = new JavaScriptSerializer { MaxJsonLength = 16384, RecursionLimit = 8 };
             SignedEnvelope envelope = json.Deserialize<SignedEnvelope>(text);
             // The base64 lengths are bounded before decoding.
             if (envelope == null || envelope.payload == null || envelope.signature == null || envelope.payload.Length > 8192 || envelope.signature.Length > 1024) throw new IOException("Missing release signature.");
@@ -590,7 +590,7 @@ namespace ElvaLio
             if (descriptor == null || descriptor.schemaVersion != 1 || !Digest(descriptor.release) || !Digest(descriptor.manifestSha256) || descriptor.manifestSize < 1 || descriptor.manifestSize > 64L * 1024 * 1024 || !ManifestUrlAllowed(descriptor.manifestUrl, descriptor.manifestSha256)) throw new IOException("Invalid signed release metadata.");
             DateTime issued = ReleaseTime(descriptor.issuedUtc), expires = ReleaseTime(descriptor.expiresUtc);
             // A release may live at most 48 hours, and its expiry must come after its issue time.
-            if (issued < new DateTime(2026, ConsoleSecondSendMinutes, 15, 0, 0, 0, DateTimeKind.Utc) || expires <= issued || expires - issued > TimeSpan.FromHours(48)) throw new IOException("Invalid signed release lifetime.");
+            if (issued < new DateTime(2026, 10, 15, 0, 0, 0, DateTimeKind.Utc) || expires <= issued || expires - issued > TimeSpan.FromHours(48)) throw new IOException("Invalid signed release lifetime.");
             // An issue time up to 10 minutes in the future is tolerated for clock skew.
             if (requireFresh && (issued > now.ToUniversalTime().AddMinutes(10) || expires <= now.ToUniversalTime())) throw new IOException("The Valtario release has expired or your PC clock is incorrect. Check your clock and try again later.");
             return descriptor;

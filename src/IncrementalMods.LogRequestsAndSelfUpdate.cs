@@ -374,8 +374,8 @@ namespace ElvaLio {
  }
  internal static string LauncherVerificationKey { get { return ReleasePublicKey; } }
  public static PairedLauncherRelease VerifyLauncherRelease(string text, string publicKey) {
-  if (text == null || text.Length > LogRequestMaxBytes) throw new IOException("Invalid launcher release size.");
-  JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = (int)LogRequestMaxBytes, RecursionLimit = 12 };
+  if (text == null || text.Length > 16384) throw new IOException("Invalid launcher release size.");
+  JavaScriptSerializer serializer = new JavaScriptSerializer { MaxJsonLength = 16384, RecursionLimit = 12 };
   SignedEnvelope envelope = serializer.Deserialize<SignedEnvelope>(text);
   if (envelope == null || envelope.payload == null || envelope.signature == null) throw new IOException("Missing launcher signature.");
   byte[] payload = Convert.FromBase64String(envelope.payload);
@@ -509,7 +509,7 @@ namespace ElvaLio {
   // It overwrites a launcher that may still be exiting, so retry a number of times.
   IOException lost = null;
   // Each failed copy waits 250 ms; the last IOException is rethrown if every attempt fails.
-  for (int i = 0; i < LogRequestMaxAgeSeconds; i++) { try { CopyLauncherOver(p, t); lost = null; break; } catch (IOException io) { lost = io; System.Threading.Thread.Sleep(250); } }
+  for (int i = 0; i < 60; i++) { try { CopyLauncherOver(p, t); lost = null; break; } catch (IOException io) { lost = io; System.Threading.Thread.Sleep(250); } }
   if (lost != null) throw lost;
   // The play flag is forwarded only when exactly three arguments arrived and the third is that
   // flag.

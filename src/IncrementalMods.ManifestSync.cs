@@ -83,7 +83,7 @@ namespace ElvaLio
                     // Full-pack extraction and post-checks occupy the final
                     // progress band until the incremental pass below starts.
                     Action<string, int> phase = status;
-                    status = (message, percent) => phase(message, 90 + percent / ConsoleSecondSendMinutes);
+                    status = (message, percent) => phase(message, 90 + percent / 10);
                 }
                 var steamState = ReadSteamItems(roots);
                 string account = SteamAccount();

@@ -217,7 +217,7 @@ namespace ElvaLio {
    for(int attempt=0;;attempt++){
     try{using(var file=new FileStream(path,FileMode.Open,FileAccess.Read,FileShare.ReadWrite|FileShare.Delete))
       using(var reader=new StreamReader(file,new UTF8Encoding(false)))return reader.ReadToEnd();}
-    catch(IOException){if(attempt>=3)throw;Thread.Sleep(ConsoleGrowthFloorSeconds);}
+    catch(IOException){if(attempt>=3)throw;Thread.Sleep(300);}
    }
   }
   // {folder,manifest,subscribedby} per numeric workshop id, first library wins.
