@@ -128,7 +128,7 @@ namespace ElvaLio {
             return text.Length == 0 ? text : Char.ToUpperInvariant(text[0]) + text.Substring(1);
         }
         private static void Fatal(Exception ex) {
-            if (IncrementalMods.IsDiskFull(ex)) throw new IncrementalMods.FatalDownloadException("The disk is full. Free some space, then press Play again; saved progress is kept.", ex);
+            if (IncrementalMods.IsDiskFull(ex)) throw new IncrementalMods.FatalDownloadException(IncrementalMods.DiskFullText, ex);
         }
         private static byte[] Download(string url, ChunkRecord record, Action<int> tick, Func<bool> stop) {
             HttpWebRequest request = (HttpWebRequest)WebRequest.Create(url);

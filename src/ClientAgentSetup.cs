@@ -59,8 +59,8 @@ namespace ElvaLio
         /// BootFast adds its preload flag next to the agent and does not need PZ Optimization.
         /// </summary>
         public static readonly ClientAgent BootFast = new ClientAgent("DratenorBootFast", "DratenorBootFast.jar",
-            "boot-fast", "dratenor-bootfast.off", "81478a5dccb4edcf489969db73e425c3e91d85e7fafe17c766404262fbd44919",
-            "skip recursive mod media watches at boot", null, null, null, null, null, false) { VmArg = "-Dchad.bootfast.mppreload=on" };
+            "boot-fast", "dratenor-bootfast.off", IncrementalMods.BootFastSha256,
+            "skip recursive mod media watches at boot", null, null, null, null, null, false) { VmArg = BootFastMpPreloadFlag };
         public const string BootFastMpPreloadFlag = "-Dchad.bootfast.mppreload=on";
         public const string BootFastOldOffFlag = "-Dchad.bootfast.mppreload=off";
         /// <summary>
@@ -84,48 +84,48 @@ namespace ElvaLio
             catch (Exception) { return new string[0]; }
         }
         public static readonly ClientAgent ZombieGate = new ClientAgent("DratenorZombieGate", "DratenorZombieGate.jar",
-            "zombie-gate", "dratenor-zgate.off", "12c2fce1aebffbbcdffe83d5d4377d1a83a41020c328571a491c588aea28c8b1",
+            "zombie-gate", "dratenor-zgate.off", IncrementalMods.ZombieGateSha256,
             "far-zombie update gate", null, null, null, null, null);
         public static readonly ClientAgent AnimFast = new ClientAgent("DratenorAnimFast", "DratenorAnimFast.jar",
-            "anim-fast", "dratenor-animfast.off", "b0b5eae7773a8fc0abfcb3c146dd8ae9dd46ff7b4e497315f4e93acc7f8f1906",
+            "anim-fast", "dratenor-animfast.off", IncrementalMods.AnimFastSha256,
             "zombie animation lookups", null, null, null, null, null);
         public static readonly ClientAgent SnowFast = new ClientAgent("DratenorSnowFast", "DratenorSnowFast.jar",
-            "snow-fast", "dratenor-snowfast.off", "512a785810920ec4724f45508f049b577381b50a6b42fec78eee59fa9679741e",
+            "snow-fast", "dratenor-snowfast.off", IncrementalMods.SnowFastSha256,
             "snow footprint sweep", null, null, null, null, null);
         public static readonly ClientAgent KahluaJit = new ClientAgent("DratenorKahluaJit", "DratenorKahluaJit.jar",
-            "kahlua-jit", "dratenor-kjit.off", "c3bf2b5d9247d58be9b0b80b62bf1efb1037eeefc667595b1681e05c130e3eac",
-            "Lua compiler, allow list only", new[] { "kjit.jar" }, new[] { "c337cb72e77a51248e9cb583e45bd6075ea8b36cd995c0bface70789bdf89b6e" },
-            "dratenor-kjit-allow.txt", "dratenor-kjit-allow.txt", "aff12ad5993f483d348cfa486e1d5f427773769fc1b41cae88207e0bc3f9a5ff");
+            "kahlua-jit", "dratenor-kjit.off", IncrementalMods.KahluaJitSha256,
+            "Lua compiler, allow list only", new[] { "kjit.jar" }, new[] { IncrementalMods.KahluaJitTranslatorSha256 },
+            "dratenor-kjit-allow.txt", "dratenor-kjit-allow.txt", IncrementalMods.KahluaJitAllowSha256);
         public static readonly ClientAgent JavaCall = new ClientAgent("DratenorJavaCall", "DratenorJavaCall.jar",
-            "java-call", "dratenor-jcall.off", "f127dee39b9b17dea9860653badb330c779302d53a0cf9f2290ce4f92e1ce90d",
+            "java-call", "dratenor-jcall.off", IncrementalMods.JavaCallSha256,
             "Lua to Java call fast path", null, null, null, null, null);
         /// <summary>
-        /// The floor of 2147483648 bytes is 2 GiB, which matches the "2 GB needed" message in
-        /// OffReason.
+        /// The floor is DepthCacheFiles.MinFreeBytes, 2 GiB, which matches the "2 GB needed" message
+        /// in OffReason.
         /// </summary>
         public static readonly ClientAgent DepthCache = new ClientAgent("DratenorDepthCache", "DratenorDepthCache.jar",
-            "depth-cache", "dratenor-depthcache.off", "c278c244287756e85c2922387a6d73fe9ef3d7ff5190b288b8d3ff79c08bdb31",
-            "depth-map cache", null, null, null, null, null, false, 2147483648L);
+            "depth-cache", "dratenor-depthcache.off", IncrementalMods.DepthCacheSha256,
+            "depth-map cache", null, null, null, null, null, false, DepthCacheFiles.MinFreeBytes);
         public static readonly ClientAgent PhysicsGate = new ClientAgent("DratenorPhysicsGate", "DratenorPhysicsGate.jar",
-            "physics-gate", "dratenor-physgate.off", "b0540d04e948dd0ce571ca92d0a8f090b99c38a82c69259d133d096b40e77d0f",
+            "physics-gate", "dratenor-physgate.off", IncrementalMods.PhysicsGateSha256,
             "parked-car physics gate", null, null, null, null, null);
         public static readonly ClientAgent LightStamp = new ClientAgent("DratenorLightStamp", "DratenorLightStamp.jar",
-            "light-stamp", "dratenor-lightstamp.off", "faa70286a9a3201c96515b343e8d2df85c75e79b97bd92a928ea5ae480167063",
+            "light-stamp", "dratenor-lightstamp.off", IncrementalMods.LightStampSha256,
             "unchanged-chunk lighting skip", null, null, null, null, null);
         public static readonly ClientAgent LightChecks = new ClientAgent("DratenorLightChecks", "DratenorLightChecks.jar",
-            "light-checks", "dratenor-lightchecks.off", "5bbcefeb2498605e3dc2a70f78d4df9eb6417c6a476b9426374cc9a1e8a6e774",
+            "light-checks", "dratenor-lightchecks.off", IncrementalMods.LightChecksSha256,
             "light check throttle", null, null, null, null, null);
         public static readonly ClientAgent VehicleGate = new ClientAgent("DratenorVehicleGate", "DratenorVehicleGate.jar",
-            "vehicle-gate", "dratenor-vehiclegate.off", "311fefd6a0e3dd0f11ccf2470d66cf55192162aefacede7c3b94fec612f31210",
+            "vehicle-gate", "dratenor-vehiclegate.off", IncrementalMods.VehicleGateSha256,
             "car sight and alarm check gate", null, null, null, null, null);
         public static readonly ClientAgent MpEval = new ClientAgent("DratenorMpEval", "DratenorMpEval.jar",
-            "mp-eval", "dratenor-mpeval.off", "c87028c0a39910086e006d942f0ee8327392928b28c903d4eccba8961694239c",
-            "zombie AI on worker threads", null, null, null, null, null) { VmArg = "-Dpzopt.postupdateFuse=false" };
+            "mp-eval", "dratenor-mpeval.off", IncrementalMods.MpEvalSha256,
+            "zombie AI on worker threads", null, null, null, null, null) { VmArg = MpEvalFlag };
         public static readonly ClientAgent HordeWaits = new ClientAgent("DratenorHordeWaits", "DratenorHordeWaits.jar",
-            "horde-waits", "dratenor-hordewaits.off", "9e83708747e7bae70c88f1da07150e725b9b9f5a8768c9aa3b77f64f2566bd59",
+            "horde-waits", "dratenor-hordewaits.off", IncrementalMods.HordeWaitsSha256,
             "horde wait fixes", null, null, null, null, null);
         public static readonly ClientAgent JoinProfiler = new ClientAgent("DratenorJoinProfiler", "DratenorJoinProfiler.jar",
-            "join-profiler", "dratenor-joinprofile.off", "ff590018a41e3ec66569d5db5fefc869c865fe817d454def1f46e5259decec5a",
+            JoinProfile.Feature, "dratenor-joinprofile.off", IncrementalMods.JoinProfilerSha256,
             "which mods slow loading (this start only)", null, null, null, null, null, false);
         /// <summary>
         /// JoinProfiler is left out because it runs only on an explicit opt-in through
@@ -148,7 +148,7 @@ namespace ElvaLio
             try
             {
                 game = IncrementalMods.ValidateAbsolutePath(game);
-                jsonPath = IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json");
+                jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripVmArg(jsonPath, SimLodFlag);
                 string offFl = Path.Combine(zomboid, SimLodOffFile);
                 if (!featureOn) why = "this release does not include the sim-lod feature";
@@ -210,7 +210,7 @@ namespace ElvaLio
             try
             {
                 game = IncrementalMods.ValidateAbsolutePath(game);
-                jsonPath = IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json");
+                jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripAgents(jsonPath, false, agent.Jar);
                 fired = JoinProfile.TakeOptIn(zomboid);
                 if (!fired) return false;
@@ -249,7 +249,7 @@ namespace ElvaLio
             try
             {
                 game = IncrementalMods.ValidateAbsolutePath(game);
-                jsonPath = IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json");
+                jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripAgents(jsonPath, false, agent.Jar);
                 if (agent.VmArg != null) ConsoleSetup.StripVmArg(jsonPath, agent.VmArg);
                 if (agent.VmArg == BootFastMpPreloadFlag) ConsoleSetup.StripVmArg(jsonPath, BootFastOldOffFlag);

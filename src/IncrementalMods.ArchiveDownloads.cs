@@ -136,8 +136,7 @@ namespace ElvaLio
             // This matters only for connections made later. The per-host limit is raised in
             // RequestBound.
             if (ServicePointManager.DefaultConnectionLimit < 16) ServicePointManager.DefaultConnectionLimit = 16;
-            const int concurrent = 4;
-            int workers = Math.Min(concurrent, jobs.Count);
+            int workers = Math.Min(ParallelDownloads, jobs.Count);
             long total = 0;
             foreach (PendingDownload job in jobs) total += job.Item.size;
             long[] got = new long[jobs.Count];
@@ -242,7 +241,7 @@ namespace ElvaLio
                                 stalled = now > before ? 0 : stalled + 1;
                                 Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: connection dropped at byte {1:N0} of {2:N0} ({3}: {4}); {5} attempt(s) in a row without progress",
                                     job.Item.id, now, job.Item.size, fail.GetType().Name, fail.Message, stalled));
-                                if (stalled >= 8)
+                                if (stalled >= DownloadStalls)
                                     throw new IOException("Mod " + job.Item.id + ": the connection dropped " + stalled + " times without progress. Open Chadtopia again; downloaded parts are kept.", fail);
                                 // The first attempt without progress waits for the base pause.
                                 // Each further one doubles it, up to 16 times the base, and the
@@ -256,13 +255,13 @@ namespace ElvaLio
                             // The checksum refused bytes that all arrived: delete and start again from 0.
                             // Three failures in a row end the download.
                             Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: all {1:N0} bytes arrived but the checksum is wrong ({2}/{3}): expected {4}, got {5}; deleting and downloading again from 0",
-                                job.Item.id, job.Item.size, badData + 1, 3, job.Item.sha256, present));
+                                job.Item.id, job.Item.size, badData + 1, DownloadBadHashes, job.Item.sha256, present));
                             // The count for this job is reset, so the speed and total shown drop
                             // back to match the deleted file.
                             File.Delete(job.Archive);
                             got[index] = 0;
                             badData++;
-                            if (badData >= 3) throw new IOException("Mod " + job.Item.id + ": the download failed its checksum " + badData + " times. Try again later.");
+                            if (badData >= DownloadBadHashes) throw new IOException("Mod " + job.Item.id + ": the download failed its checksum " + badData + " times. Try again later.");
                             log("Mod " + job.Item.id + " arrived damaged; fetching it again (" + badData + "/" + 2 + ").");
                         }
                         if (!repaired) Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: {1} and checksum verified ({2:N0} bytes)", job.Item.id,
@@ -544,9 +543,9 @@ namespace ElvaLio
             Func<int, string> seg = delegate(int k) { return ValidateAbsolutePath(part + ".seg" + starts[k].ToString(CultureInfo.InvariantCulture)); };
             for (int i = 0; i < starts.Count; i++) done[i] = File.Exists(seg(i)) ? new FileInfo(seg(i)).Length : 0;
             Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: fetching the remaining {1:N0} bytes in {2} pieces over up to {3} connections",
-                item.id, size - have, starts.Count, 8));
+                item.id, size - have, starts.Count, SegmentThreads));
             List<Thread> threads = new List<Thread>();
-            int count = Math.Min(8, starts.Count);
+            int count = Math.Min(SegmentThreads, starts.Count);
             for (int t = 0; t < count; t++) {
             Thread thread = new Thread(delegate() {
                 while (true) {
@@ -612,7 +611,7 @@ namespace ElvaLio
                                 stalled = now > before ? 0 : stalled + 1;
                                 Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: piece at byte {1:N0} dropped ({2}: {3})",
                                     item.id, from + now, fail.GetType().Name, fail.Message));
-                                if (stalled >= 8)
+                                if (stalled >= DownloadStalls)
                                     throw new IOException("Mod " + item.id + ": the connection dropped " + stalled + " times without progress. Open Chadtopia again; downloaded parts are kept.", fail);
                                 // The pause doubles with each attempt that makes no progress,
                                 // capped at 16 times the base and at 30 seconds.

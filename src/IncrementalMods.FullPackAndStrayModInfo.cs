@@ -452,7 +452,7 @@ namespace ElvaLio
                     // consecutive attempts without growth give up.
                     long after = File.Exists(archive) ? new FileInfo(archive).Length : 0;
                     idle = after > before ? 0 : idle + 1;
-                    if (idle >= 8) throw new IOException("The full-pack download dropped " + idle
+                    if (idle >= DownloadStalls) throw new IOException("The full-pack download dropped " + idle
                         + " times without progress. Open Chadtopia again; the downloaded part is kept.", dropped);
                     // Backoff doubles per idle attempt up to 16 times the base pause, capped at 30
                     // s.

@@ -427,7 +427,7 @@ namespace ElvaLio
             {
                 string modsDir = Path.Combine(zomboidDir, "mods");
                 string defaultMods = Path.Combine(modsDir, "default.txt");
-                string backup = Path.Combine(modsDir, "default.txt.player-sp-backup");
+                string backup = Path.Combine(modsDir, "default.txt" + DefaultModsBackupSuffix);
                 string sidecar = Path.Combine(modsDir, DefaultModsSidecar);
                 ValidateAbsolutePath(defaultMods); ValidateAbsolutePath(backup); ValidateAbsolutePath(sidecar);
                 EnsureGameClosed();
@@ -482,7 +482,7 @@ namespace ElvaLio
             {
                 string modsDir = Path.Combine(zomboidDir, "mods");
                 string defaultMods = Path.Combine(modsDir, "default.txt");
-                string backup = Path.Combine(modsDir, "default.txt.player-sp-backup");
+                string backup = Path.Combine(modsDir, "default.txt" + DefaultModsBackupSuffix);
                 string sidecar = Path.Combine(modsDir, DefaultModsSidecar);
                 ValidateAbsolutePath(defaultMods); ValidateAbsolutePath(backup); ValidateAbsolutePath(sidecar);
                 EnsureGameClosed();
@@ -606,9 +606,9 @@ namespace ElvaLio
             if (mode == "off") { action = "off"; message = "Texture cache: off (you switched it off)"; }
             else
             {
-                // Auto mode needs 20 GiB free (21474836480 bytes) and a cache the player turned on
-                // needs 3 GiB, so the threshold is 20 or 3 in the message.
-                long need = mode == "auto" ? 21474836480L : 3221225472L;
+                // Auto mode needs 20 GiB free and a cache the player turned on needs 3 GiB, so the
+                // threshold is 20 or 3 in the message.
+                long need = mode == "auto" ? TexCacheAutoMinFreeBytes : TexCacheMinFreeBytes;
                 string why = mode == "auto" ? "auto" : "turned on by you";
                 long free = TexFree(zomboidDir, freeBytes);
                 if (free >= need) { action = "on"; message = "Texture cache: on (" + why + ", " + Gb(free) + " free)"; }

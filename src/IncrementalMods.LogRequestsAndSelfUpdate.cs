@@ -60,13 +60,13 @@ namespace ElvaLio {
    // Once the game is gone this always returns a reason; only a known non-zero exit code counts as
    // a crash.
    if (!gameAlive) return exitKnown && exitCode != 0 ? "crash" : "closed";
-   if (!sentFive && elapsedMinutes >= 5) return "5 minutes";
-   if (!sentTen && elapsedMinutes >= 10) return "10 minutes";
+   if (!sentFive && elapsedMinutes >= ConsoleFirstSendMinutes) return "5 minutes";
+   if (!sentTen && elapsedMinutes >= ConsoleSecondSendMinutes) return "10 minutes";
    // Until the ten-minute copy has gone out, the periodic rules below do not apply.
    if (!sentTen) return null;
-   if (secondsSinceCopy >= 600) return "playing";
+   if (secondsSinceCopy >= ConsolePlayingSeconds) return "playing";
    // 3 MB is 3,145,728 bytes; growth alone still needs at least 300 seconds since the last copy.
-   if (grownBytes >= 3L * 1024 * 1024 && secondsSinceCopy >= 300) return "playing";
+   if (grownBytes >= ConsoleGrowthBytes && secondsSinceCopy >= ConsoleGrowthFloorSeconds) return "playing";
    return null;
   }
   // Length of Zomboid's live console.txt, or -1 when that cannot be established.
@@ -116,7 +116,7 @@ namespace ElvaLio {
   string luaDir = Path.Combine(zomboidDir, "Lua");
   Directory.CreateDirectory(luaDir);
   string dest = SafePath(luaDir, LogResultFile);
-  string tmp = SafePath(luaDir, "ValtarioLogResult.txt-" + Guid.NewGuid().ToString("N") + ".tmp");
+  string tmp = SafePath(luaDir, LogResultFile + "-" + Guid.NewGuid().ToString("N") + ".tmp");
   File.WriteAllBytes(tmp, new UTF8Encoding(false).GetBytes(LogResultText(id, status, message)));
   try {
    for (int attempt = 0; ; attempt++) {
@@ -152,12 +152,12 @@ namespace ElvaLio {
  public static LogRequest PollLogRequest(string zomboidDir, DateTime nowUtc, ConsoleWatchState state) {
   string path = Path.Combine(Path.Combine(zomboidDir, "Lua"), LogRequestFile);
   FileInfo fi = new FileInfo(path);
-  if (!fi.Exists || fi.Length > 16384) return null;
+  if (!fi.Exists || fi.Length > LogRequestMaxBytes) return null;
   // A request older than 60 seconds is ignored.
-  if ((nowUtc - fi.LastWriteTimeUtc).TotalSeconds > 60) return null;
+  if ((nowUtc - fi.LastWriteTimeUtc).TotalSeconds > LogRequestMaxAgeSeconds) return null;
   byte[] data;
   using (FileStream fs = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete)) {
-   if (fs.Length > 16384) return null;
+   if (fs.Length > LogRequestMaxBytes) return null;
    data = new byte[fs.Length];
    int n = 0;
    // Read may return fewer bytes than asked, so it loops; a file that shrank mid-read is refused
@@ -168,7 +168,7 @@ namespace ElvaLio {
   string text = new UTF8Encoding(false).GetString(data);
   // Drops a leading U+FEFF byte order mark, which would otherwise become part of the first key and
   // hide "v".
-  if (text.Length > 0 && text[0] == 65279) text = text.Substring(1);
+  if (text.Length > 0 && text[0] == '\uFEFF') text = text.Substring(1);
   LogRequest request = ParseLogRequest(text);
   // An unparsable file also forgets any half-seen text, so the next valid write starts a fresh
   // completion check.
@@ -213,7 +213,7 @@ namespace ElvaLio {
     status = "sent"; message = LogSentText;
     state.Copied(nowUtc, lengthBeforeAttempt);
     try { RememberConsoleSha(zomboidDir, rec.Sha256); } catch (Exception) { }
-   } else if (code == -2) { status = "disabled"; message = "Diagnostic sharing is OFF in the launcher";
+   } else if (code == DiagnosticPrivacy.Disabled) { status = "disabled"; message = "Diagnostic sharing is OFF in the launcher";
    } else message = code < 0 ? LogNoConnectionText : LogUploadFailedText(code);
   }
   try { WriteLogResult(zomboidDir, request.Id, status, message); }
@@ -225,7 +225,7 @@ namespace ElvaLio {
  // SELF-UPDATE. The launcher replaces itself only with a signed, size-capped and
  // hash-verified download, staged beside it as "<exe>.new".
  private static System.Web.Script.Serialization.JavaScriptSerializer Json() {
-  return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = (int)LauncherUpdateMaxBytes, RecursionLimit = 64 };
+  return new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = LauncherUpdateMaxBytes, RecursionLimit = 64 };
  }
  // Lowercase hex SHA-256 of a file. Shared by the mod-file and launcher verifiers.
  public static string Hash(string path) {
@@ -513,14 +513,14 @@ namespace ElvaLio {
   if (lost != null) throw lost;
   // The play flag is forwarded only when exactly three arguments arrived and the third is that
   // flag.
-  LauncherUpdater.Launch(t, args.Length == 3 && args[2] == "--play-after-update" ? "--play-after-update" : "");
+  LauncherUpdater.Launch(t, args.Length == 3 && args[2] == PlayUpdate.Flag ? PlayUpdate.Flag : "");
   return true;
  }
  public static void StartStagedLauncher(string stagedPath, bool playAfterUpdate = false) {
   if (LauncherUpdateTarget(stagedPath) == null) throw new IOException("Refusing to start an unexpected updater.");
   // Passes this process id so the staged copy can wait for this launcher to exit before
   // overwriting it.
-  LauncherUpdater.Launch(stagedPath, "--apply-update " + Process.GetCurrentProcess().Id.ToString() + (playAfterUpdate ? " --play-after-update" : ""));
+  LauncherUpdater.Launch(stagedPath, "--apply-update " + Process.GetCurrentProcess().Id.ToString() + (playAfterUpdate ? " " + PlayUpdate.Flag : ""));
  }
 }
 }

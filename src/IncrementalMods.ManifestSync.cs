@@ -520,7 +520,7 @@ namespace ElvaLio
                 // The full ZIP and its etag are removed only now, after every mod has been
                 // verified and installed.
                 ChunkSync.Prune(temp);
-                foreach (string obsolete in new[] { FullPackCache, "valtario-full-pack.part.etag" })
+                foreach (string obsolete in new[] { FullPackCache, FullPackCache + ".etag" })
                 {
                     string fullPackPath = SafePath(temp, obsolete);
                     if (File.Exists(fullPackPath)) File.Delete(fullPackPath);

@@ -407,7 +407,7 @@ namespace ElvaLio
                     string path = SafePath(zomboidDir, "valtario-launcher.log");
                     // Log rotation keeps one .old file of at most about 3 MiB plus the current
                     // log.
-                    if (File.Exists(path) && new FileInfo(path).Length > 3L * 1024 * 1024)
+                    if (File.Exists(path) && new FileInfo(path).Length > LauncherLogLimit)
                     {
                         string old = SafePath(zomboidDir, "valtario-launcher.log.old");
                         if (File.Exists(old)) File.Delete(old);
@@ -421,7 +421,7 @@ namespace ElvaLio
 
         public static int UploadLauncherLog(string zomboidDir, string windowsUser, string machine)
         {
-            if (!DiagnosticPrivacy.Allowed(zomboidDir)) return -2;
+            if (!DiagnosticPrivacy.Allowed(zomboidDir)) return DiagnosticPrivacy.Disabled;
             string path = SafePath(zomboidDir, "valtario-launcher.log");
             if (!File.Exists(path)) return 0;
             ConsoleRecord record;
@@ -555,7 +555,7 @@ namespace ElvaLio
 
         public static int UploadConsoleTo(string url, ConsoleRecord record)
         {
-            if (record == null || !DiagnosticPrivacy.Allowed(record.ZomboidDir)) return -2;
+            if (record == null || !DiagnosticPrivacy.Allowed(record.ZomboidDir)) return DiagnosticPrivacy.Disabled;
             if (record.Body == null || String.IsNullOrEmpty(url)) throw new IOException("Missing console record.");
             if (!LooksLikeConsole(record.Body)) throw new IOException("The console record does not look like a Project Zomboid log.");
             // The record's hash and MAC are checked before redaction, so a record changed after
@@ -591,7 +591,7 @@ namespace ElvaLio
             if (!String.IsNullOrEmpty(record.ReasonB64)) req.Headers["X-Valtario-Reason-B64"] = DiagnosticPrivacy.RedactBase64(record.ReasonB64);
             // Consent is checked again right before sending, in case it was withdrawn while the
             // request was being built.
-            if (!DiagnosticPrivacy.Allowed(record.ZomboidDir)) return -2;
+            if (!DiagnosticPrivacy.Allowed(record.ZomboidDir)) return DiagnosticPrivacy.Disabled;
             using (Stream input = req.GetRequestStream()) input.Write(body, 0, body.Length);
             try
             {

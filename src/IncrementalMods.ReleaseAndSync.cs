@@ -17,13 +17,13 @@ namespace ElvaLio
             // Ordinary connection drops and CDN stalls happen. Every candidate is tried up to three times, and the
             // status callback reports each retry so a silent pause does not look like a hang.
             Exception last = null;
-            for (int attempt = 1; attempt <= 3; attempt++)
+            for (int attempt = 1; attempt <= MetadataAttempts; attempt++)
             {
                 // The pause comes before retries only, never before the first attempt, and every
                 // URL is tried again on each round.
                 if (attempt > 1)
                 {
-                    status(label + ": retrying (" + attempt + "/3)", 0);
+                    status(label + ": retrying (" + attempt + "/" + MetadataAttempts + ")", 0);
                     if (MetadataRetryPauseMs > 0) Thread.Sleep(MetadataRetryPauseMs);
                 }
                 foreach (string url in urls)
@@ -52,7 +52,7 @@ namespace ElvaLio
             }
             // Only the last error is reported, even when earlier candidates failed for other
             // reasons.
-            throw new System.IO.IOException(label + " could not be downloaded after 3 attempts: " + (last == null ? "unknown error" : last.Message), last);
+            throw new System.IO.IOException(label + " could not be downloaded after " + MetadataAttempts + " attempts: " + (last == null ? "unknown error" : last.Message), last);
         }
 
         private static byte[] FetchBounded(string url, long limit, bool exact)

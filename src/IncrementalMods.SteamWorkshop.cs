@@ -348,7 +348,7 @@ namespace ElvaLio {
    if(sizesOnly)return true;
    int next=-1,done=0;bool bad=false;
    var ts=new List<Thread>();
-   for(int t=0;t<Math.Min(4,paths.Count);t++){var th=new Thread(()=>{var b=new byte[131072];int i;
+   for(int t=0;t<Math.Min(HashThreads,paths.Count);t++){var th=new Thread(()=>{var b=new byte[131072];int i;
     // Workers claim indexes atomically, so each file is hashed exactly once, and all of them stop
     // early once any mismatch sets bad.
     while(!bad && (i=Interlocked.Increment(ref next))<paths.Count){
@@ -458,7 +458,7 @@ namespace ElvaLio {
     // Checked addition throws on overflow instead of wrapping to a small total.
     if(lacks)missing=checked(missing+i.size);
    }
-   return missing>8993957643L;
+   return missing>FullPackSize/2;
   }
  }
 }

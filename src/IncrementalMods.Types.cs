@@ -19,7 +19,7 @@ namespace ElvaLio
         /// Each base ends in a slash, so a prefix comparison against one cannot also accept a
         /// longer sibling path.
         /// </summary>
-        public static readonly string[] AllowedBases = { "https://mods.valtario.example/valtario/", "https://mirror.valtario.example/valtario/" };
+        public static readonly string[] AllowedBases = { ProductionBase, FallbackBase };
 
         public class RemovalResult { public int removed = 0, edited = 0; public bool usedSignedList = false; public long bytesRead=0; }
         public class Pack
@@ -124,7 +124,7 @@ namespace ElvaLio
         /// Shared by every download in the process, so no more than 8 segments run at once in
         /// total.
         /// </summary>
-        private static readonly Semaphore segmentSlots = new Semaphore(8, 8);
+        private static readonly Semaphore segmentSlots = new Semaphore(SegmentThreads, SegmentThreads);
 
         public static int MetadataStallMs = 20000;
         /// <summary>

@@ -276,7 +276,7 @@ namespace ElvaLio
                 int status = Upload(upload);
                 // A status of -2 from the upload is reported as "disabled", like the privacy check
                 // above.
-                if (status == -2) return "disabled";
+                if (status == DiagnosticPrivacy.Disabled) return "disabled";
                 if (status == 200 || status == 204)
                 {
                     // The marker is written only after a 200 or 204, so a failed upload is tried

@@ -17,7 +17,7 @@ namespace ElvaLio {
             // Below 7 GiB installed, the answer is always the 3072 MB floor, even when that leaves
             // little for the OS.
             if (installedMB < 7 * 1024) return RoomMB;
-            int tableMB = (int)RoomMB;
+            int tableMB = RoomMB;
             if (installedMB >= 12 * 1024) tableMB = 4 * 1024;
             if (installedMB >= 16 * 1024) tableMB = 5 * 1024;
             if (installedMB >= 20 * 1024) tableMB = 6 * 1024;
@@ -27,7 +27,7 @@ namespace ElvaLio {
             double osFloorMB = Math.Max(4096d, installedMB * 0.4);
             int osFitMB = (int)(Math.Floor((installedMB - osFloorMB) / 512d) * 512d);
             // The OS fit never goes below the floor, so the result is always at least 3072.
-            if (osFitMB < RoomMB) osFitMB = (int)RoomMB;
+            if (osFitMB < RoomMB) osFitMB = RoomMB;
             return Math.Min(tableMB, osFitMB);
         }
         // never raises a table pick, never below the 3 GiB floor
@@ -37,7 +37,7 @@ namespace ElvaLio {
             // 3 GiB of free memory is held back, then the rest is rounded down to 512 MB steps.
             // With 7000 free that is 3904, which rounds to 3584.
             int fitMB = (int)(Math.Floor((freeMB - 3 * 1024) / 512d) * 512d);
-            return Math.Max((int)RoomMB, Math.Min(tableMB, fitMB));
+            return Math.Max(RoomMB, Math.Min(tableMB, fitMB));
         }
         // explains any gap between the table pick and what the launch-time check chose
         public static string FitLine(int tableMB, int heapMB, double freeMB) {

@@ -19,11 +19,11 @@ namespace ElvaLio
         public static void Remove(string game)
         {
             IncrementalMods.EnsureGameClosed();
-            ConsoleSetup.StripAgents(IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json"), false, Jar);
+            ConsoleSetup.StripAgents(IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings), false, Jar);
             string p = IncrementalMods.SafePath(game, Jar);
             // Deletes the jar only when its hash matches the pinned one, so a file of the same
             // name with other contents is left in place.
-            if (File.Exists(p) && IncrementalMods.Hash(p) == "e4c29c1154560e5c3c58f535752915f9da47a5c74853f51a57f99bb8f217a42c")
+            if (File.Exists(p) && IncrementalMods.Hash(p) == IncrementalMods.LoginRuntimeSha256)
                 File.Delete(p);
         }
 
@@ -79,7 +79,7 @@ namespace ElvaLio
             try
             {
                 game = IncrementalMods.ValidateAbsolutePath(game);
-                jsonPath = IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json");
+                jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripAgents(jsonPath, false, Jar);
                 why = OffReason(game, zomboid, featureOn);
                 if (why == null) why = InstallJar(game, expectedSha);
@@ -151,7 +151,7 @@ namespace ElvaLio
             try
             {
                 game = IncrementalMods.ValidateAbsolutePath(game);
-                jsonPath = IncrementalMods.SafePath(game, "ProjectZomboid64.valtario.json");
+                jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripAgents(jsonPath, false, Jar);
                 why = OffReason(game, zomboid, featureOn);
                 if (why == null) why = InstallJar(game, expectedSha);

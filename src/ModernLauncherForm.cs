@@ -240,7 +240,7 @@ namespace ElvaLio
             {
                 Status("Sending the launcher log...", 50);
                 int code = IncrementalMods.UploadLauncherLog(zomboid, Environment.UserName, Environment.MachineName);
-                string text = code == -2 ? "Launcher log not sent: Share diagnostic logs is off."
+                string text = code == DiagnosticPrivacy.Disabled ? "Launcher log not sent: Share diagnostic logs is off."
                     : code == 0 ? "Launcher log: nothing new to send."
                     : code == 200 || code == 204 ? "Launcher log sent."
                     : "Launcher log not sent: " + IncrementalMods.LogUploadFailedText(code) + ".";

@@ -30,7 +30,7 @@ public static class Optimizations {
 
     public static readonly Optimization[] All = new Optimization[] {
         new Optimization("DratenorLuaWarm", "warm-up", "Join warm-up: prepares game scripts so joining is faster",
-            "DratenorLuaWarm.off", "lua-warm", true),
+            LuaWarmSetup.OffFile, "lua-warm", true),
         new Optimization("DratenorBootFast", "boot scan", "Faster startup: skips watching every file of every installed mod",
             ClientAgentSetup.BootFast.OffFile, ClientAgentSetup.BootFast.Feature, true),
         new Optimization("DratenorZombieGate", "zombie gate", "Zombie gate: far-away zombies update less often",
@@ -58,11 +58,11 @@ public static class Optimizations {
         new Optimization("DratenorHordeWaits", "hordewaits", "Zombie hordes: less waiting",
             ClientAgentSetup.HordeWaits.OffFile, ClientAgentSetup.HordeWaits.Feature, true),
         new Optimization("SimLod", "far zombies", "Far zombies: lighter updates",
-            "dratenor-simlod.off", "sim-lod", true),
+            ClientAgentSetup.SimLodOffFile, ClientAgentSetup.SimLodFeature, true),
         new Optimization("DratenorUiFps", "UI 30 FPS", "UI at 30 FPS: draws menus and the HUD 30 times a second instead of 60, which frees game time for zombies",
-            "dratenor-uifps.off", "ui-fps-30", true),
+            IncrementalMods.UiFpsOffFile, "ui-fps-30", true),
         new Optimization("TextureCompression", "texture compression", "Texture compression: sets the game option on at every Play (faster texture loading)",
-            "dratenor-texcompress.off", "tex-compress", true),
+            IncrementalMods.TextureCompressionOffFile, "tex-compress", true),
         new Optimization("DriveNotice", "drive notice",
             "Slow drive notice: tells you when the game is on a hard or external drive",
             "dratenor-drivenotice.off", "drive-notice", true),

@@ -217,7 +217,7 @@ namespace ElvaLio
                     // steam_api64 builds both work within these ranges.
                     ugc = Interface("UGC", 21, 16); user = Interface("User", 23, 19); utils = Interface("Utils", 10, 9);
                     if (!Fn<Bool>("ISteamUser_BLoggedOn").Invoke(user)) throw new IOException("Sign in to Steam before checking mods.");
-                    if (Fn<UInt>("ISteamUtils_GetAppID").Invoke(utils) != 108600) throw new IOException("Steam connected to the wrong game. Restart Steam and try again.");
+                    if (Fn<UInt>("ISteamUtils_GetAppID").Invoke(utils) != IncrementalMods.ProjectZomboidAppId) throw new IOException("Steam connected to the wrong game. Restart Steam and try again.");
                     // Manual dispatch must be enabled before Pump can use RunFrame and
                     // GetNextCallback on this pipe.
                     Fn<Void>("ManualDispatch_Init").Invoke();
@@ -259,7 +259,7 @@ namespace ElvaLio
                         // app id sits at offset 0, the item id at 8 and the EResult at 16, so at
                         // least 24 bytes are required before reading. A later result for the same
                         // item overwrites an earlier one in this frame.
-                        if (callback.callback == 3406 && callback.size >= 24 && Marshal.ReadInt32(callback.data) == 108600)
+                        if (callback.callback == 3406 && callback.size >= 24 && Marshal.ReadInt32(callback.data) == IncrementalMods.ProjectZomboidAppId)
                             results[(ulong)Marshal.ReadInt64(callback.data, 8)] = Marshal.ReadInt32(callback.data, 16);
                     }
                     finally { Fn<Frame>("ManualDispatch_FreeLastCallback").Invoke(pipe); }
