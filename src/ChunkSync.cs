@@ -504,9 +504,9 @@ namespace ElvaLio {
                     status(String.Format(CultureInfo.InvariantCulture, "{0}: {1} / {2} MiB | {3:N1} MiB/s{4}", label, (done / 1048576.0).ToString(format, CultureInfo.InvariantCulture), (total / 1048576.0).ToString(format, CultureInfo.InvariantCulture), speed, eta), percent);
                 }
             };
-            List<string> names2 = new List<string>();
-            foreach (Job job in batch) if (names2.Count < 200) names2.Add(job.Item.id);
-            IncrementalMods.Trace(String.Format(CultureInfo.InvariantCulture, "{0} from chunks: {1} chunks, {2:N0} MiB: {3}", label, shared.Count, total / 1048576.0, String.Join(", ", names2.ToArray())));
+            List<string> ids = new List<string>();
+            foreach (Job job in batch) if (ids.Count < 200) ids.Add(job.Item.id);
+            IncrementalMods.Trace(String.Format(CultureInfo.InvariantCulture, "{0} from chunks: {1} chunks, {2:N0} MiB: {3}", label, shared.Count, total / 1048576.0, String.Join(", ", ids.ToArray())));
             HashSet<string> missing;
             try {
                 // The first progress call, made before any samples exist, forces a display so the

@@ -150,9 +150,9 @@ namespace ElvaLio
                 game = IncrementalMods.ValidateAbsolutePath(game);
                 jsonPath = IncrementalMods.SafePath(game, ConsoleSetup.LaunchSettings);
                 ConsoleSetup.StripVmArg(jsonPath, SimLodFlag);
-                string offFl = Path.Combine(zomboid, SimLodOffFile);
+                string offPath = Path.Combine(zomboid, SimLodOffFile);
                 if (!featureOn) why = "this release does not include the sim-lod feature";
-                else if (File.Exists(offFl) || Directory.Exists(offFl)) why = "dratenor-simlod.off exists in the Zomboid folder";
+                else if (File.Exists(offPath) || Directory.Exists(offPath)) why = "dratenor-simlod.off exists in the Zomboid folder";
                 else if (!IncrementalMods.PzoptInstalled(game)) why = "PZ Optimization is not installed for this game version";
                 else if (!ConsoleSetup.AddVmArg(jsonPath, SimLodFlag)) why = "the game settings have no JVM argument list";
             }
@@ -276,8 +276,8 @@ namespace ElvaLio
         public static string OffReason(string game, string zomboid, ClientAgent agent, bool featureOn)
         {
             if (!featureOn) return "this release does not include the " + agent.Feature + " feature";
-            string offFl = Path.Combine(zomboid, agent.OffFile);
-            if (File.Exists(offFl) || Directory.Exists(offFl)) return agent.OffFile + " exists in the Zomboid folder";
+            string offPath = Path.Combine(zomboid, agent.OffFile);
+            if (File.Exists(offPath) || Directory.Exists(offPath)) return agent.OffFile + " exists in the Zomboid folder";
             if (agent.OnFile != null)
             {
                 string optIn = Path.Combine(zomboid, agent.OnFile);

@@ -32,7 +32,7 @@ namespace ElvaLio {
     }
 
     private static void Property(StringBuilder result,string key,string value){
-      result.Append(key).Append('=');var value2=value.Replace('\\','/');foreach(char ch in value2){
+      result.Append(key).Append('=');foreach(char ch in value.Replace('\\','/')){
         if(ch=='\n'||ch=='\r'||ch=='\t'||ch>127){result.Append("\\u").Append(((int)ch).ToString("x4"));continue;}
         result.Append(ch);
       }
@@ -45,7 +45,7 @@ namespace ElvaLio {
     /// "=options" part. For example, "-javaagent:\"C:\\x\\DratenorConsoleAgent.jar=p\"" matches
     /// AgentJar.
     /// </summary>
-    public static bool IsAgent(string value,string jar){var a=value.Trim().Trim('"');if(!a.StartsWith("-javaagent:",StringComparison.OrdinalIgnoreCase))return false;string b=a.Substring(11).Split('=')[0].Trim().Trim('"').Replace('\\','/');return b.Substring(b.LastIndexOf('/')+1).Equals(jar,StringComparison.OrdinalIgnoreCase);}
+    public static bool IsAgent(string value,string jar){var trimmed=value.Trim().Trim('"');if(!trimmed.StartsWith("-javaagent:",StringComparison.OrdinalIgnoreCase))return false;string path=trimmed.Substring(11).Split('=')[0].Trim().Trim('"').Replace('\\','/');return path.Substring(path.LastIndexOf('/')+1).Equals(jar,StringComparison.OrdinalIgnoreCase);}
 
     public static bool AddAgent(string path,string argument,string jar){
       string raw=File.ReadAllText(path);var s=new JavaScriptSerializer();var o=s.DeserializeObject(raw);

@@ -558,40 +558,40 @@ namespace ElvaLio
                     try {
                         while (true) {
                             string piece = seg(index);
-                            long have2 = File.Exists(piece) ? new FileInfo(piece).Length : 0;
+                            long pieceLength = File.Exists(piece) ? new FileInfo(piece).Length : 0;
                             // A piece longer than its share cannot be trusted and is fetched again
                             // from its start.
-                            if (have2 > required) { File.Delete(piece); have2 = 0; }
-                            if (have2 == required) break;
-                            long before = have2;
+                            if (pieceLength > required) { File.Delete(piece); pieceLength = 0; }
+                            if (pieceLength == required) break;
+                            long before = pieceLength;
                             try {
                                 // segmentSlots bounds how many pieces download at the same time.
                                 segmentSlots.WaitOne();
                                 try {
-                                using (HttpWebResponse response = RequestBound(item.url, from + have2, null))
+                                using (HttpWebResponse response = RequestBound(item.url, from + pieceLength, null))
                                 {
                                     // A Range request answered by 200 OK is the archive streamed from byte 0.
                                     // Checked before any byte of the body hits disk, so nothing needs undoing.
-                                    if (!(from + have2 == 0
+                                    if (!(from + pieceLength == 0
                                         ? response.StatusCode == HttpStatusCode.OK
                                         : response.StatusCode == HttpStatusCode.PartialContent
-                                            && response.Headers["Content-Range"] == "bytes " + (from + have2) + "-" + (size - 1) + "/" + size))
+                                            && response.Headers["Content-Range"] == "bytes " + (from + pieceLength) + "-" + (size - 1) + "/" + size))
                                         throw new RangesRefusedException("The host answered a Range request with something else.");
                                     using (Stream network = response.GetResponseStream())
                                     using (FileStream output = new FileStream(piece, FileMode.Append, FileAccess.Write, FileShare.None))
                                     {
                                         byte[] buffer = new byte[1024 * 1024];
-                                        while (have2 < required)
+                                        while (pieceLength < required)
                                         {
-                                            int read = network.Read(buffer, 0, (int)Math.Min(buffer.Length, required - have2));
+                                            int read = network.Read(buffer, 0, (int)Math.Min(buffer.Length, required - pieceLength));
                                             // A short read ends the loop. The check after the
                                             // finally block turns it into a retry that resumes
                                             // from the piece's new length.
                                             if (read <= 0) break;
                                             output.Write(buffer, 0, read);
-                                            have2 += read;
+                                            pieceLength += read;
                                             lock (gate) {
-                                                done[index] = have2;
+                                                done[index] = pieceLength;
                                                 // Progress is reported as bytes in the part file
                                                 // plus every piece so far, under gate so that the
                                                 // sums from different threads do not interleave.
@@ -603,7 +603,7 @@ namespace ElvaLio
                                     }
                                 }
                                 } finally { segmentSlots.Release(); }
-                                if (have2 < required) throw new IOException("Interrupted piece.");
+                                if (pieceLength < required) throw new IOException("Interrupted piece.");
                             } catch (Exception fail) {
                                 if (IsDiskFull(fail)) throw new FatalDownloadException(DiskFullText, fail);
                                 if (!(fail is IOException) && !(fail is WebException)) throw;

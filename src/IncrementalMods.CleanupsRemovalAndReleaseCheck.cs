@@ -61,9 +61,9 @@ namespace ElvaLio
                         // Every subfolder is checked. One link at any depth leaves the whole
                         // version folder untouched, because the recursive delete and the move
                         // would otherwise act through it.
-                        foreach (string ignored in Directory.EnumerateDirectories(version, "*", SearchOption.AllDirectories)) {
+                        foreach (string folder in Directory.EnumerateDirectories(version, "*", SearchOption.AllDirectories)) {
                             if (progress != null) progress();
-                            if ((File.GetAttributes(ignored) & FileAttributes.ReparsePoint) != 0) linked = true;
+                            if ((File.GetAttributes(folder) & FileAttributes.ReparsePoint) != 0) linked = true;
                         }
                         if (linked) continue;
                         // For example, with 41 holding mod.info and 42 holding files but no
@@ -300,7 +300,7 @@ namespace ElvaLio
         }
 
         // Quarantines managed-mod files that the selected release neither provides nor accepts. Other
-        // mds' folders, including manual-port mds, are never top-level Valtario-owned paths, so
+        // mods' folders, including manual-port mods, are never top-level Valtario-owned paths, so
         // this preserves non-Valtario content in the shared mods tree.
         private static void QuarantineExtras(string root, string mods, HashSet<string> wanted, Action<string> log) {
             QuarantineExtras(root, mods, wanted, null, log);

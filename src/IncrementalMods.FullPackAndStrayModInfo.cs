@@ -495,14 +495,14 @@ namespace ElvaLio
                 if (!Directory.Exists(path)) continue;
                 foreach (string file in Directory.GetFiles(path))
                 {
-                    string rule = relative + "/" + Path.GetFileName(file);
-                    SafePath(mods, rule); files.Add(rule);
+                    string child = relative + "/" + Path.GetFileName(file);
+                    SafePath(mods, child); files.Add(child);
                     if (progress != null) progress();
                 }
                 foreach (string directory in Directory.GetDirectories(path))
                 {
-                    string rule = relative + "/" + Path.GetFileName(directory);
-                    SafePath(mods, rule); pending.Push(rule);
+                    string child = relative + "/" + Path.GetFileName(directory);
+                    SafePath(mods, child); pending.Push(child);
                     if (progress != null) progress();
                 }
             }
@@ -623,10 +623,10 @@ namespace ElvaLio
                 string manifestPath = SafePath(root, ".valtario-installed.json");
                 if (!File.Exists(manifestPath)) return 0;
                 owned = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-                SteamServedRecord steamCancelled = ReadSteamOwnership(root);
+                SteamServedRecord steamOwnership = ReadSteamOwnership(root);
                 foreach (Item item in Parse(ReadManifestFile(manifestPath), mods).items)
                 {
-                    if (steamCancelled == null || !steamCancelled.items.ContainsKey(item.id))
+                    if (steamOwnership == null || !steamOwnership.items.ContainsKey(item.id))
                         foreach (Entry entry in item.files) owned.Add(entry.path);
                 }
             }

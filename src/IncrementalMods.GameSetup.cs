@@ -589,11 +589,11 @@ namespace ElvaLio
         public static bool ResetTexCache(string zomboidDir)
         {
             zomboidDir = ValidateAbsolutePath(zomboidDir);
-            bool a = RemoveTexMarker(zomboidDir, TexCacheOnFile);
-            bool b = RemoveTexMarker(zomboidDir, TexCacheOffFile);
+            bool removedOn = RemoveTexMarker(zomboidDir, TexCacheOnFile);
+            bool removedOff = RemoveTexMarker(zomboidDir, TexCacheOffFile);
             // Both markers are always removed, because || after two separate calls does not skip
             // the second one.
-            return a || b;
+            return removedOn || removedOff;
         }
 
         public static string KeepTexCache(string zomboidDir, Action<string> log, Func<string, long> freeBytes = null)

@@ -20,37 +20,37 @@ namespace ElvaLio {
   // The JVM writes hs_err_pid*.log when it really dies, so the real cause is in that file.
   // Collects it, with the tail of the game's output log, for the report's "what just happened".
   public static List<string> CrashFacts(string gameDir, string zomboidDir, DateTime startedUtc) {
-   List<string> f = new List<string>();
+   List<string> facts = new List<string>();
    LastKeptReport = null;
    try {
-    string gl = SafePath(zomboidDir, "valtario-pzexe.log");
-    if (System.IO.File.Exists(gl)) {
-     string[] gt = System.IO.File.ReadAllLines(gl);
+    string gameLog = SafePath(zomboidDir, "valtario-pzexe.log");
+    if (System.IO.File.Exists(gameLog)) {
+     string[] gameLines = System.IO.File.ReadAllLines(gameLog);
      // Keeps only the last 40 lines, and drops blank ones, so a long log adds at most 40 facts.
-     for (int gi = Math.Max(0, gt.Length - 40); gi < gt.Length; gi++) if (gt[gi].Trim().Length > 0) f.Add("game output: " + gt[gi]);
+     for (int i = Math.Max(0, gameLines.Length - 40); i < gameLines.Length; i++) if (gameLines[i].Trim().Length > 0) facts.Add("game output: " + gameLines[i]);
     }
-   } catch (Exception) { f.Add("game output: unavailable"); }
+   } catch (Exception) { facts.Add("game output: unavailable"); }
    try {
     string best = null; DateTime bestWhen = DateTime.MinValue;
     if (!String.IsNullOrEmpty(gameDir) && Directory.Exists(gameDir)) {
-     foreach (string g in Directory.GetFiles(gameDir, "hs_err_pid*.log")) {
-      DateTime w = File.GetLastWriteTimeUtc(g);
+     foreach (string report in Directory.GetFiles(gameDir, "hs_err_pid*.log")) {
+      DateTime written = File.GetLastWriteTimeUtc(report);
       // Allows 5 seconds of slack before the start time; of several matching reports the newest
       // one wins.
-      if (w >= startedUtc.AddSeconds(-5) && w > bestWhen) { best = g; bestWhen = w; }
+      if (written >= startedUtc.AddSeconds(-5) && written > bestWhen) { best = report; bestWhen = written; }
      }
     }
-    if (best == null) { f.Add("no hs_err_pid*.log from this run in the game folder"); }
+    if (best == null) { facts.Add("no hs_err_pid*.log from this run in the game folder"); }
     else {
      // The report is bundled the NEXT launcher run, a different folder - keep the real file.
      LastKeptReport = KeepFullCrashReport(best, zomboidDir) ?? best;
-     f.Add("JVM crash report " + Path.GetFileName(best) + ":");
-     string[] rl = File.ReadAllLines(best);
+     facts.Add("JVM crash report " + Path.GetFileName(best) + ":");
+     string[] reportLines = File.ReadAllLines(best);
      // Only the first 70 lines go into the facts; the full file is what is kept for the report.
-     for (int k = 0; k < Math.Min(70, rl.Length); k++) if (rl[k].Trim().Length > 0) f.Add("  " + rl[k]);
+     for (int i = 0; i < Math.Min(70, reportLines.Length); i++) if (reportLines[i].Trim().Length > 0) facts.Add("  " + reportLines[i]);
     }
    } catch (Exception) { }
-   return f;
+   return facts;
   }
   // What, if anything, to copy from Zomboid's console.txt now: once at about 5 and 10
   // minutes in, then every 10 minutes, or after 5 when the console grew by 3 MB.
@@ -263,11 +263,11 @@ namespace ElvaLio {
     part.IndexOfAny(new char[] { '<', '>', '"', '|', '?', '*' }) >= 0 || Regex.IsMatch(part, "^(CON|PRN|AUX|NUL|COM[0-9¹²³]|LPT[0-9¹²³])($|\\.)", RegexOptions.IgnoreCase))
     throw new IOException("Unsafe mod filename: " + relative);
   }
-  string root_full = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar);
+  string rootFull = System.IO.Path.GetFullPath(root).TrimEnd(System.IO.Path.DirectorySeparatorChar);
   string full = System.IO.Path.GetFullPath(System.IO.Path.Combine(root, relative.Replace('/', System.IO.Path.DirectorySeparatorChar)));
   // Appending the separator stops a sibling such as "Mods2" passing as inside "Mods"; a path equal
   // to the root itself also fails.
-  if (!full.StartsWith(root_full + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Mod path escaped its folder.");
+  if (!full.StartsWith(rootFull + System.IO.Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)) throw new IOException("Mod path escaped its folder.");
   if (checkLinks) ValidateAbsolutePath(full);
   return full;
  }
@@ -501,19 +501,19 @@ namespace ElvaLio {
   LauncherUpdater.Apply(runningNew, target);
  }
  public static bool FinishLauncherUpdate(string[] args) {
-  string p = System.Windows.Forms.Application.ExecutablePath, t = LauncherUpdateTarget(p);
-  int old = LauncherUpdater.Handoff(p, args);
-  if (t == null) return false;
+  string running = System.Windows.Forms.Application.ExecutablePath, target = LauncherUpdateTarget(running);
+  int old = LauncherUpdater.Handoff(running, args);
+  if (target == null) return false;
   // Wait, bounded, for the old launcher to exit before overwriting it.
-  if (old > 0) { try { using (Process p2 = Process.GetProcessById(old)) if (!p2.WaitForExit(15000)) throw new IOException("Close the previous launcher before applying its update."); } catch (ArgumentException) { } }
+  if (old > 0) { try { using (Process previous = Process.GetProcessById(old)) if (!previous.WaitForExit(15000)) throw new IOException("Close the previous launcher before applying its update."); } catch (ArgumentException) { } }
   // It overwrites a launcher that may still be exiting, so retry a number of times.
   IOException lost = null;
   // Each failed copy waits 250 ms; the last IOException is rethrown if every attempt fails.
-  for (int i = 0; i < 60; i++) { try { CopyLauncherOver(p, t); lost = null; break; } catch (IOException io) { lost = io; System.Threading.Thread.Sleep(250); } }
+  for (int i = 0; i < 60; i++) { try { CopyLauncherOver(running, target); lost = null; break; } catch (IOException io) { lost = io; System.Threading.Thread.Sleep(250); } }
   if (lost != null) throw lost;
   // The play flag is forwarded only when exactly three arguments arrived and the third is that
   // flag.
-  LauncherUpdater.Launch(t, args.Length == 3 && args[2] == PlayUpdate.Flag ? PlayUpdate.Flag : "");
+  LauncherUpdater.Launch(target, args.Length == 3 && args[2] == PlayUpdate.Flag ? PlayUpdate.Flag : "");
   return true;
  }
  public static void StartStagedLauncher(string stagedPath, bool playAfterUpdate = false) {

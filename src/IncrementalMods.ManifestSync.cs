@@ -229,21 +229,21 @@ namespace ElvaLio
                     // not: a modified copy there would override a friend's
                     // verified local mods. Only the server's signed hashes may
                     // declare that folder.
-                    SteamItemState steamState_ = null;
+                    SteamItemState itemSteam = null;
                     bool steamBootstrap = false;
-                    if (steamState.TryGetValue(item.id, out steamState_) && SteamUsable(steamState_, account))
+                    if (steamState.TryGetValue(item.id, out itemSteam) && SteamUsable(itemSteam, account))
                     {
                         // The cheap manifest-id match is only allowed when trustUnchangedMods is
                         // set and the server gave a Steam manifest.
-                        if (SteamItemMatches(item, steamState_.Folder, trustUnchangedMods && item.steamManifest != null
-                                && item.steamManifest == steamState_.Manifest, status, progress, out steamBootstrap))
+                        if (SteamItemMatches(item, itemSteam.Folder, trustUnchangedMods && item.steamManifest != null
+                                && item.steamManifest == itemSteam.Manifest, status, progress, out steamBootstrap))
                         {
                             // Declared for a sliver of disk: the game already
                             // loads this mod from there; nothing is copied.
                             foreach (Entry entry in item.files) used.Remove(entry.path);
-                            steamServed[item.id] = new SteamServed { sha256 = item.sha256, manifest = steamState_.Manifest,
-                                folder = steamState_.Folder, tops = ItemTops(item),
-                                ids = ItemModIds(item, Path.Combine(steamState_.Folder, "mods")) };
+                            steamServed[item.id] = new SteamServed { sha256 = item.sha256, manifest = itemSteam.Manifest,
+                                folder = itemSteam.Folder, tops = ItemTops(item),
+                                ids = ItemModIds(item, Path.Combine(itemSteam.Folder, "mods")) };
                             log("Mod " + item.id + ": the Steam copy matches the server, so the game loads it from Steam. Nothing copied.");
                             continue;
                         }
@@ -449,13 +449,13 @@ namespace ElvaLio
                 List<string> servedTops = new List<string>();
                 foreach (SteamServed record in steamServed.Values)
                 {
-                    foreach (string served_id in record.ids) served.Add(served_id);
+                    foreach (string id in record.ids) served.Add(id);
                     servedTops.AddRange(record.tops);
                 }
                 // Files of the previous release that this one no longer uses are
                 // removed only while their top folder exists and they still hold
                 // their recorded bytes.
-                Dictionary<string, bool> steamFolders = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
+                Dictionary<string, bool> topPresent = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
                 if (previous != null)
                 {
                     foreach (Item oldItem in previous.items)
@@ -470,8 +470,8 @@ namespace ElvaLio
                             string top = TopFolder(entry.path);
                             // Each top folder's existence is looked up once and then cached for
                             // its remaining files.
-                            if (!steamFolders.TryGetValue(top, out bool steamManaged)) steamFolders[top] = steamManaged = Directory.Exists(SafePath(mods, top));
-                            if (!steamManaged) continue;
+                            if (!topPresent.TryGetValue(top, out bool present)) topPresent[top] = present = Directory.Exists(SafePath(mods, top));
+                            if (!present) continue;
                             string oldPath = SafePath(mods, entry.path);
                             // Only an unchanged retired file is deleted. A user-edited file fails
                             // the hash test and is left for the extras pass.

@@ -43,7 +43,7 @@ namespace ElvaLio
                         request.AutomaticDecompression = System.Net.DecompressionMethods.GZip
                             | System.Net.DecompressionMethods.Deflate;
                         // Overall ceiling: a drop past the stall timeout can recover, but never longer than the cap.
-                        using (var cap = new Timer(_ => { try { ((System.Net.HttpWebRequest)_).Abort(); } catch { } }, request, MetadataCapMs, Timeout.Infinite))
+                        using (var cap = new Timer(pending => { try { ((System.Net.HttpWebRequest)pending).Abort(); } catch { } }, request, MetadataCapMs, Timeout.Infinite))
                         using (System.Net.HttpWebResponse response = (System.Net.HttpWebResponse)request.GetResponse())
                             return read(response, request);
                     }

@@ -161,18 +161,18 @@ namespace ElvaLio {
       if(clock.ElapsedMilliseconds-closed>=200){EnsureGameClosed();closed=clock.ElapsedMilliseconds;}
       if(clock.ElapsedMilliseconds-last>=200){last=clock.ElapsedMilliseconds;
        status(string.Format("Installing Steam mod {0}: file {1}/{2}",item.id,n,item.files.Length),progress);}
-      var t=VerifiedEntryPath(mods,e);
-      Directory.CreateDirectory(Path.GetDirectoryName(t));
+      var target=VerifiedEntryPath(mods,e);
+      Directory.CreateDirectory(Path.GetDirectoryName(target));
       // The staged file is first moved next to its target so that the final Move or Replace stays
       // within one directory.
-      var y=SafePath(Path.GetDirectoryName(t),".ct-"+Guid.NewGuid().ToString("N").Substring(0,12)+".tmp");
+      var reserved=SafePath(Path.GetDirectoryName(target),".ct-"+Guid.NewGuid().ToString("N").Substring(0,12)+".tmp");
       try{
-       File.Move(staged[e.path],y);
+       File.Move(staged[e.path],reserved);
        // An existing file is replaced, not deleted and then moved, so the target path always holds
        // a whole file.
-       if(File.Exists(t)){File.Replace(y,t,null);continue;}
-       File.Move(y,t);
-      }finally{if(File.Exists(y))File.Delete(y);}
+       if(File.Exists(target)){File.Replace(reserved,target,null);continue;}
+       File.Move(reserved,target);
+      }finally{if(File.Exists(reserved))File.Delete(reserved);}
      }
      status("Reused Steam mod "+item.id+"; no download needed.",progress);return true;
     }finally{ManagedFiles(cache,Path.GetFileName(stage),null);Directory.Delete(stage,true);}
@@ -196,7 +196,7 @@ namespace ElvaLio {
     // simply ends at the end of the text.
     if(c=='"'){var s=new StringBuilder();i++;while(i<text.Length && text[i]!='"'){if(text[i]=='\\' && i+1<text.Length)i++;s.Append(text[i]);i++;}i++;
      if(key==null)key=s.ToString();else{d[key]=s.ToString();key=null;}}
-    else if(c=='{'){i++;var c2=VdfBlock(text,ref i,depth+1);if(key!=null){d[key]=c2;key=null;}}
+    else if(c=='{'){i++;var child=VdfBlock(text,ref i,depth+1);if(key!=null){d[key]=child;key=null;}}
     else if(c=='}'){i++;return d;}
     else if(c=='/' && i+1<text.Length && text[i+1]=='/'){while(i<text.Length && text[i]!='\n')i++;}
     else i++;

@@ -231,7 +231,7 @@ namespace ElvaLio
         {
             List<string> kept = WithoutKey(lines, key);
             bool crlf = false;
-            foreach (string kept_line in kept) if (kept_line.EndsWith("\r\n", StringComparison.Ordinal)) crlf = true;
+            foreach (string keptLine in kept) if (keptLine.EndsWith("\r\n", StringComparison.Ordinal)) crlf = true;
             string ending = crlf ? "\r\n" : "\n";
             if (kept.Count > 0 && !kept[kept.Count - 1].EndsWith("\n", StringComparison.Ordinal)
                 && !kept[kept.Count - 1].EndsWith("\r", StringComparison.Ordinal)) kept[kept.Count - 1] += ending;

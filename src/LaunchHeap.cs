@@ -76,10 +76,10 @@ namespace ElvaLio {
         }
         // the max heap asked for by the game's own vmArgs (-Xmx, percentage, or the default 25 percent); -1 when no max flag is set
         public static double AskedMaxMB(System.Collections.Generic.IList<string> args, double totalMB) {
-            bool enabled = false;
+            bool hasMax = false;
             foreach (string raw in args)
-                if (IsMaxFlag(raw.Trim())) enabled = true;
-            if (!enabled) return -1;
+                if (IsMaxFlag(raw.Trim())) hasMax = true;
+            if (!hasMax) return -1;
             string xmx = Last(args, "-Xmx", "-XX:MaxHeapSize=");
             if (xmx != null) return SizeOrThrow(xmx);
             string percent = Last(args, "-XX:MaxRAMPercentage=");
@@ -118,17 +118,16 @@ namespace ElvaLio {
             }
             if (!tooBig) return kept;
             var resized = new System.Collections.Generic.List<string>();
-            // The name is reversed from its meaning here: true means the single -Xms512m has not
-            // been added yet.
-            bool inserted = true;
+            // True until the single -Xms512m has been added.
+            bool insertPending = true;
             foreach (string a in kept) {
                 bool starting = false;
                 foreach (string p in StartPrefixes)
                     if (a.Trim().StartsWith(p, StringComparison.Ordinal)) starting = true;
                 if (!starting) resized.Add(a);
-                else if (inserted) {
+                else if (insertPending) {
                     resized.Add("-Xms512m");
-                    inserted = false;
+                    insertPending = false;
                 }
             }
             return resized;

@@ -35,8 +35,8 @@ namespace ElvaLio
         public static string OffReason(string game, string zomboid, bool featureOn)
         {
             if (!featureOn) return "this release does not include the runtime-login feature";
-            string offFl = Path.Combine(zomboid, OffFile);
-            if (File.Exists(offFl) || Directory.Exists(offFl)) return "DratenorLogin.off exists in the Zomboid folder";
+            string offPath = Path.Combine(zomboid, OffFile);
+            if (File.Exists(offPath) || Directory.Exists(offPath)) return "DratenorLogin.off exists in the Zomboid folder";
             return null;
         }
 
@@ -110,8 +110,8 @@ namespace ElvaLio
         public static string OffReason(string game, string zomboid, bool featureOn)
         {
             if (!featureOn) return "this release does not include the lua-warm feature";
-            string offFl = Path.Combine(zomboid, OffFile);
-            if (File.Exists(offFl) || Directory.Exists(offFl)) return "DratenorLuaWarm.off exists in the Zomboid folder";
+            string offPath = Path.Combine(zomboid, OffFile);
+            if (File.Exists(offPath) || Directory.Exists(offPath)) return "DratenorLuaWarm.off exists in the Zomboid folder";
             if (!IncrementalMods.PzoptInstalled(game)) return "PZ Optimization is not installed for this game version";
             return null;
         }
