@@ -184,7 +184,7 @@ namespace ElvaLio
                 }
             };
             show(true);
-            Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "{0}: {1:N0} MiB, {2:N0} MiB already saved from earlier attempts",
+            Trace(string.Format(CultureInfo.InvariantCulture, "{0}: {1:N0} MiB, {2:N0} MiB already saved from earlier attempts",
                 label, total / (1024.0 * 1024.0), saved / (1024.0 * 1024.0)));
             List<Thread> threads = new List<Thread>();
             for (int t = 0; t < workers; t++) {
@@ -229,17 +229,17 @@ namespace ElvaLio
                                 if (IsDiskFull(fail)) {
                                     // Retrying a full disk is pointless: keep the saved progress, stop,
                                     // and say plainly why.
-                                    Trace.Invoke("mod " + job.Item.id + ": " + DiskFullText);
+                                    Trace("mod " + job.Item.id + ": " + DiskFullText);
                                     // FatalDownloadException is not an IOException or a
                                     // WebException, so it passes straight to the worker's outer
                                     // catch and stops the batch.
                                     throw new FatalDownloadException(DiskFullText, fail);
                                 }
-                                if (!(fail is IOException) && !(fail is WebException)) { Trace.Invoke("mod " + job.Item.id + ": stopped: " + fail.Message); throw; }
+                                if (!(fail is IOException) && !(fail is WebException)) { Trace("mod " + job.Item.id + ": stopped: " + fail.Message); throw; }
                                 long now = File.Exists(job.Archive) ? new FileInfo(job.Archive).Length : 0;
                                 // Any growth of the file resets the count of attempts without progress.
                                 stalled = now > before ? 0 : stalled + 1;
-                                Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: connection dropped at byte {1:N0} of {2:N0} ({3}: {4}); {5} attempt(s) in a row without progress",
+                                Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: connection dropped at byte {1:N0} of {2:N0} ({3}: {4}); {5} attempt(s) in a row without progress",
                                     job.Item.id, now, job.Item.size, fail.GetType().Name, fail.Message, stalled));
                                 if (stalled >= DownloadStalls)
                                     throw new IOException("Mod " + job.Item.id + ": the connection dropped " + stalled + " times without progress. Open Chadtopia again; downloaded parts are kept.", fail);
@@ -254,7 +254,7 @@ namespace ElvaLio
                             if (okay) break;
                             // The checksum refused bytes that all arrived: delete and start again from 0.
                             // Three failures in a row end the download.
-                            Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: all {1:N0} bytes arrived but the checksum is wrong ({2}/{3}): expected {4}, got {5}; deleting and downloading again from 0",
+                            Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: all {1:N0} bytes arrived but the checksum is wrong ({2}/{3}): expected {4}, got {5}; deleting and downloading again from 0",
                                 job.Item.id, job.Item.size, badData + 1, DownloadBadHashes, job.Item.sha256, present));
                             // The count for this job is reset, so the speed and total shown drop
                             // back to match the deleted file.
@@ -264,7 +264,7 @@ namespace ElvaLio
                             if (badData >= DownloadBadHashes) throw new IOException("Mod " + job.Item.id + ": the download failed its checksum " + badData + " times. Try again later.");
                             log("Mod " + job.Item.id + " arrived damaged; fetching it again (" + badData + "/" + 2 + ").");
                         }
-                        if (!repaired) Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: {1} and checksum verified ({2:N0} bytes)", job.Item.id,
+                        if (!repaired) Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: {1} and checksum verified ({2:N0} bytes)", job.Item.id,
                             before == job.Item.size ? "already complete on disk" : "downloaded",
                             job.Item.size));
                     }
@@ -277,7 +277,7 @@ namespace ElvaLio
             }
             foreach (Thread thread in threads) thread.Join();
             show(true);
-            Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "Downloads ended after {0:N0} s{1}", clock.Elapsed.TotalSeconds, failure == null ? ", all complete" : "; first error: " + failure.Message));
+            Trace(string.Format(CultureInfo.InvariantCulture, "Downloads ended after {0:N0} s{1}", clock.Elapsed.TotalSeconds, failure == null ? ", all complete" : "; first error: " + failure.Message));
             if (failure != null) throw failure;
         }
 
@@ -454,7 +454,7 @@ namespace ElvaLio
             catch (WebException) { throw; }
             catch (IOException) { throw; }
             catch (Exception failure) {
-                Trace.Invoke("mod " + item.id + ": repair stopped (" + failure.Message + "); fetching it whole");
+                Trace("mod " + item.id + ": repair stopped (" + failure.Message + "); fetching it whole");
                 return false;
             }
         }
@@ -470,10 +470,10 @@ namespace ElvaLio
             // A null result means the layout could not be read.
             if (ranges == null || ranges.Count > 64 || damaged >= item.size / 2)
             {
-                Trace.Invoke("mod " + item.id + ": checksum wrong and the archive cannot be repaired in parts");
+                Trace("mod " + item.id + ": checksum wrong and the archive cannot be repaired in parts");
                 return false;
             }
-            Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: checksum wrong; fetching {1} damaged part(s), {2:N0} bytes, instead of the whole {3:N0}",
+            Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: checksum wrong; fetching {1} damaged part(s), {2:N0} bytes, instead of the whole {3:N0}",
                 item.id, ranges.Count, damaged, item.size));
             using (FileStream stream = new FileStream(archive, FileMode.Open, FileAccess.Write, FileShare.None))
                 foreach (long[] range in ranges)
@@ -509,7 +509,7 @@ namespace ElvaLio
             // Only the whole-file hash decides the result, because the ranges come from the
             // archive's own possibly damaged directory.
             bool okay = Hash(archive) == item.sha256;
-            Trace.Invoke("mod " + item.id + (okay ? ": repaired; checksum verified" : ": still wrong after the repair"));
+            Trace("mod " + item.id + (okay ? ": repaired; checksum verified" : ": still wrong after the repair"));
             return okay;
         }
 
@@ -542,7 +542,7 @@ namespace ElvaLio
             int next = -1;
             Func<int, string> seg = delegate(int k) { return ValidateAbsolutePath(part + ".seg" + starts[k].ToString(CultureInfo.InvariantCulture)); };
             for (int i = 0; i < starts.Count; i++) done[i] = File.Exists(seg(i)) ? new FileInfo(seg(i)).Length : 0;
-            Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: fetching the remaining {1:N0} bytes in {2} pieces over up to {3} connections",
+            Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: fetching the remaining {1:N0} bytes in {2} pieces over up to {3} connections",
                 item.id, size - have, starts.Count, SegmentThreads));
             List<Thread> threads = new List<Thread>();
             int count = Math.Min(SegmentThreads, starts.Count);
@@ -609,7 +609,7 @@ namespace ElvaLio
                                 if (!(fail is IOException) && !(fail is WebException)) throw;
                                 long now = File.Exists(piece) ? new FileInfo(piece).Length : 0;
                                 stalled = now > before ? 0 : stalled + 1;
-                                Trace.Invoke(string.Format(CultureInfo.InvariantCulture, "mod {0}: piece at byte {1:N0} dropped ({2}: {3})",
+                                Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: piece at byte {1:N0} dropped ({2}: {3})",
                                     item.id, from + now, fail.GetType().Name, fail.Message));
                                 if (stalled >= DownloadStalls)
                                     throw new IOException("Mod " + item.id + ": the connection dropped " + stalled + " times without progress. Open Chadtopia again; downloaded parts are kept.", fail);
@@ -633,7 +633,7 @@ namespace ElvaLio
                 // The host does not serve ranges: remember it for the rest of the run, drop the pieces
                 // and let the caller fetch over one connection.
                 RangesRefused = true;
-                Trace.Invoke("mod " + item.id + ": pieces not possible (" + failure.Message + "); using one connection");
+                Trace("mod " + item.id + ": pieces not possible (" + failure.Message + "); using one connection");
                 for (int index = 0; index < starts.Count; index++)
                     try { File.Delete(seg(index)); } catch (IOException) { }
                 return; // caller repairs or fetches whole; both exist.
@@ -661,7 +661,7 @@ namespace ElvaLio
                 }
                 File.Delete(seg(i));
             }
-            Trace.Invoke("mod " + item.id + ": all pieces arrived");
+            Trace("mod " + item.id + ": all pieces arrived");
         }
     }
 }

@@ -4,13 +4,7 @@ using System.IO.Compression;
 using System.Text;
 using System.Diagnostics;
 using System.Net;
-using System.Reflection;
-using System.Runtime.InteropServices;
-using System.Security.Cryptography;
-using System.Web.Script.Serialization;
-using System.Windows.Forms;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace ElvaLio
 {

@@ -2,19 +2,14 @@ namespace ElvaLio {
  using System;
  using System.Collections.Generic;
  using System.IO;
- using System.IO.Compression;
  using System.Net;
  using System.Net.Cache;
  using System.Diagnostics;
- using System.Runtime.InteropServices;
  using System.Security.Cryptography;
- using System.Security.Principal;
  using System.Text;
  using System.Text.RegularExpressions;
  using System.Threading;
  using System.Web.Script.Serialization;
- using System.Windows.Forms;
- using Application = System.Windows.Forms.Application;
 
  public static partial class IncrementalMods {
   // The JVM writes hs_err_pid*.log when it really dies, so the real cause is in that file.

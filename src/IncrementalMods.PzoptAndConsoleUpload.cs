@@ -1,17 +1,10 @@
 using System;
 using System.IO;
-using System.IO.Compression;
-using System.Reflection;
 using System.Text;
 using System.Text.RegularExpressions;
 using System.Collections.Generic;
 using System.Globalization;
-using System.Windows.Forms;
-using System.Drawing;
 using System.Net;
-using System.Runtime.InteropServices;
-using System.Threading;
-using System.Linq;
 using System.Web.Script.Serialization;
 
 namespace ElvaLio

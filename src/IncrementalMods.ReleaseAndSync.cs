@@ -1,8 +1,6 @@
-using Microsoft.Win32;
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.IO.Compression;
 using System.Security.Cryptography;
 using System.Text;
 using System.Threading;

@@ -1,15 +1,7 @@
 using System;
 using System.Collections.Generic;
-using System.Diagnostics;
-using System.Drawing.Text;
-using System.IO;
-using System.Security.Cryptography;
 using System.Text.RegularExpressions;
 using System.Threading;
-using System.Windows.Forms;
-using System.Runtime.InteropServices;
-using System.IO.Compression;
-using Microsoft.Win32;
 using System.Web.Script.Serialization;
 namespace ElvaLio
 {

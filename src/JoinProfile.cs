@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Text;
-using System.Web.Script.Serialization;
 namespace ElvaLio
 {
     // Measuring which mods slow Project Zomboid's join. Opt-in and per start.

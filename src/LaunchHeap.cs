@@ -1,14 +1,5 @@
-using System.Runtime.InteropServices;
 using System.Text.RegularExpressions;
-using System.Security.Cryptography;
-using System.IO.Compression;
-using System.Linq;
-using System.Text;
-using System.Windows.Forms;
-using System.IO;
 using System;
-using SD = System.Drawing;
-using System.Web.Script.Serialization;
 
 namespace ElvaLio {
     public static class LaunchHeap {

@@ -2,18 +2,16 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Text;
-using Microsoft.Win32;
-using ElvaLio;
 
 namespace ElvaLio {
-/// The launcher's optimizations (spec 16).  A file named after an optimization's OffFile
+/// The launcher's optimizations.  A file named after an optimization's OffFile
 /// in the user's Zomboid folder switches it off.  An optimization with an on switch is on
 /// only while its OnFile is present as well.
 public static class Optimizations {
 
     public const string OnText = "ON";
     public const string OffText = "OFF";
-    /// Shown for an optimization that is off in this release (spec 16.4).
+    /// Shown for an optimization that is off in this release.
     public const string ReleaseOffText = "Off in this release";
 
     public const string NextPlayText =
@@ -102,7 +100,7 @@ public static class Optimizations {
     }
 
     /// The user-facing state label.  An optimization that is off in this release
-    /// (ReleaseOn == false) is labelled "Off in this release" (spec 16.4).
+    /// (ReleaseOn == false) is labelled "Off in this release".
     public static string State(string zomboid, Optimization o) {
         if (!o.ReleaseOn) return ReleaseOffText;
         return IsOn(zomboid, o) ? OnText : OffText;
@@ -123,7 +121,7 @@ public static class Optimizations {
     /// Switches an optimization and says whether anything changed.
     /// An optimization without an on switch is toggled by the off file alone.
     /// One with an on switch is ON when .off is absent and .on is present, so ON removes
-    /// .off and writes .on, and OFF removes .on (spec 16.4).
+    /// .off and writes .on, and OFF removes .on.
     /// Switching one under an open game gains nothing until the next Play.
     /// Throws when the optimization is off in this release, when the game folder cannot
     /// be used or a switch file cannot be written; the caller reports that.

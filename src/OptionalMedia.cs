@@ -6,7 +6,6 @@ using System.Text;
 using System.Text.RegularExpressions;
 using System.Threading;
 using System.Web.Script.Serialization;
-using ElvaLio;
 namespace ElvaLio {
 public static class OptionalMedia {
     public const string BaseUrl = "https://zedhaven.example/media/";
@@ -18,7 +17,7 @@ public static class OptionalMedia {
         public double lootWeight; public MediaFile[] files;
         public override string ToString() { return (kind == "episode" ? series + " S" + season.ToString("00") + "E" + episode.ToString("00") + " — " + title : title) + "  (" + (bytes / 1048576.0).ToString("N1") + " MB)"; } }
     public class Catalogue { public int schema; public long version; public Title[] entries;
-        // A catalogue may also carry game packs (spec 19).  The launcher reads them through GamePack.
+        // A catalogue may also carry game packs.  The launcher reads them through GamePack.
         public object games; public GamePack.GameConsole[] GameList; }
     /// <summary>
     /// Ids are lowercase, 1 to 64 characters and start with a letter or digit; \z also rejects a
@@ -62,7 +61,7 @@ public static class OptionalMedia {
             // share of it.
             if (sum != t.bytes) throw new IOException("Media size does not match its files."); }
         // A rejected pack aborts the whole catalogue: a signed catalogue that does not hold
-        // together must not yield half of itself (spec 19.10).
+        // together must not yield half of itself.
         c.GameList = GamePack.FromRaw(c.games);
         return c; }
     public static byte[] Verify(string text) { return VerifyWithKey(text, IncrementalMods.ReleasePublicKey); }
@@ -75,7 +74,7 @@ public static class OptionalMedia {
         byte[] prefix = Utf8.GetBytes(SignaturePrefix), signed = new byte[prefix.Length + payload.Length]; Buffer.BlockCopy(prefix, 0, signed, 0, prefix.Length); Buffer.BlockCopy(payload, 0, signed, prefix.Length, payload.Length);
         // Provider type 24 is the Windows AES provider, which supports SHA-256 signatures; the key
         // is not kept in the key store.
-        using (System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider(new System.Security.Cryptography.CspParameters(24) { }) { PersistKeyInCsp = false }) { rsa.FromXmlString(publicKey); if (!rsa.VerifyData(signed, System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"), sig)) throw new IOException("Media catalogue signature did not verify."); }
+        using (System.Security.Cryptography.RSACryptoServiceProvider rsa = new System.Security.Cryptography.RSACryptoServiceProvider(new System.Security.Cryptography.CspParameters(24)) { PersistKeyInCsp = false }) { rsa.FromXmlString(publicKey); if (!rsa.VerifyData(signed, System.Security.Cryptography.CryptoConfig.MapNameToOID("SHA256"), sig)) throw new IOException("Media catalogue signature did not verify."); }
         return payload; }
     /// <summary>
     /// A newer version is accepted; the same version is accepted only with identical bytes, and a

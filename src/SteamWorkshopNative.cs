@@ -1,9 +1,7 @@
 using System;
 using System.IO;
-using System.Windows.Forms;
 using System.Runtime.InteropServices;
 using System.Collections.Generic;
-using System.IO.Compression;
 using System.Text;
 
 namespace ElvaLio
