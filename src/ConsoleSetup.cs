@@ -194,7 +194,7 @@ namespace ElvaLio {
             var keep=new List<object>();
             foreach(object item in arr){
               string text=item as string;
-              string filtered=text==null?null:(key=="vmArgs"?ConsoleSetup.FilterZombieBuddyArg(text):ConsoleSetup.FilterClasspathEntry(text));
+              string filtered=text==null?null:(key=="vmArgs"?FilterZombieBuddyArg(text):FilterClasspathEntry(text));
               if(text!=null&&filtered==null){removed++;continue;}
               if(text!=null&&filtered!=text){removed++;keep.Add(filtered);continue;}
               keep.Add(item);

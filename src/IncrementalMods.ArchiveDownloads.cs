@@ -262,7 +262,7 @@ namespace ElvaLio
                             got[index] = 0;
                             badData++;
                             if (badData >= DownloadBadHashes) throw new IOException("Mod " + job.Item.id + ": the download failed its checksum " + badData + " times. Try again later.");
-                            log("Mod " + job.Item.id + " arrived damaged; fetching it again (" + badData + "/" + 2 + ").");
+                            log("Mod " + job.Item.id + " arrived damaged; fetching it again (" + badData + "/" + (DownloadBadHashes - 1) + ").");
                         }
                         if (!repaired) Trace(string.Format(CultureInfo.InvariantCulture, "mod {0}: {1} and checksum verified ({2:N0} bytes)", job.Item.id,
                             before == job.Item.size ? "already complete on disk" : "downloaded",

@@ -275,7 +275,7 @@ namespace ElvaLio
             try {
                 // A Steam-activated record owns nothing under mods (see Parse); only a
                 // pre-activation record still describes real files there.
-                IncrementalMods.SteamServedRecord served = ReadSteamOwnership(root);
+                SteamServedRecord served = ReadSteamOwnership(root);
                 // Files of items that Steam serves are left out, so an activated mod's folders
                 // never count as owned here.
                 if (File.Exists(manifest)) foreach (Item item in Parse(ReadManifestFile(manifest), mods).items) if (served == null || !served.items.ContainsKey(item.id)) foreach (Entry e in item.files) paths.Add(e.path);
@@ -389,10 +389,10 @@ namespace ElvaLio
                 HashSet<string> tops = TopFolders(ReadReceiptBytes(manifestPath));
                 if (tops.Count == 0) return InstallationKind.NeedsVerification;
                 // Steam-served mods live outside the manifest, so their absence is healthy.
-                IncrementalMods.SteamServedRecord served = ReadSteamServed(root);
+                SteamServedRecord served = ReadSteamServed(root);
                 // Tops provided by Steam are removed before the existence check, so their missing
                 // folders do not trigger verification.
-                if (served != null) foreach (IncrementalMods.SteamServed s in served.items.Values) foreach (string t in s.tops) tops.Remove(t);
+                if (served != null) foreach (SteamServed s in served.items.Values) foreach (string t in s.tops) tops.Remove(t);
                 string modsDir = Path.Combine(root, "mods");
                 foreach (string top in tops) {
                     if (!Directory.Exists(SafePath(modsDir, top))) return InstallationKind.NeedsVerification;
@@ -447,9 +447,9 @@ namespace ElvaLio
             List<Entry> pending = new List<Entry>();
             HashSet<string> tops = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
             Dictionary<string, bool> owned = new Dictionary<string, bool>(StringComparer.OrdinalIgnoreCase);
-            IncrementalMods.SteamServedRecord served = ReadSteamOwnership(root);
+            SteamServedRecord served = ReadSteamOwnership(root);
             int total = 0;
-            foreach (IncrementalMods.Item item in pack.items) total += item.files.Length;
+            foreach (Item item in pack.items) total += item.files.Length;
             int checkedFiles = 0;
             int treeEntries = 0;
             int checkedTrees = 0;
@@ -472,10 +472,10 @@ namespace ElvaLio
                 reportAt("Checking removal paths: " + checkedFiles.ToString("N0") + " / " + total.ToString("N0") + "\n" + (checkedFiles * 100.0 / Math.Max(1, total)).ToString("0.0") + "% checked", checkedFiles * 20 / Math.Max(1, total), finished);
             };
             report(true);
-            foreach (IncrementalMods.Item item in pack.items) {
+            foreach (Item item in pack.items) {
                 // A Steam-activated mod's files are left to Steam.
                 if (served != null && served.items.ContainsKey(item.id)) { checkedFiles += item.files.Length; report(false); continue; }
-                foreach (IncrementalMods.Entry entry in item.files) {
+                foreach (Entry entry in item.files) {
                     string top = entry.path.Substring(0, entry.path.IndexOf('/'));
                     // Each top folder's existence is probed once and cached.
                     bool exists; if (!owned.TryGetValue(top, out exists)) { exists = Directory.Exists(SafePath(mods, top)); owned[top] = exists; }
@@ -509,7 +509,7 @@ namespace ElvaLio
                 reportAt("Verifying and removing: " + processedFiles.ToString("N0") + " / " + pending.Count.ToString("N0") + "\n" + result.removed.ToString("N0") + " removed | " + ((result.bytesRead + currentBytes) / 1048576.0).ToString("N0") + " MB read", 30 + processedFiles * 68 / Math.Max(1, pending.Count), finished);
             };
             reportRemove(0, true);
-            foreach (IncrementalMods.Entry entry in pending) {
+            foreach (Entry entry in pending) {
                 string file = VerifiedEntryPath(mods, entry);
                 // The game check runs at most once every 200 ms rather than once per file.
                 if (clock.ElapsedMilliseconds - lastSafetyCheck >= 200) { EnsureGameClosed(); lastSafetyCheck = clock.ElapsedMilliseconds; }

@@ -397,7 +397,7 @@ namespace ElvaLio {
   // is used here.
   for (int i = 0; i < platformNames.Length; i++) { LauncherAsset a; if (!release.platforms.TryGetValue(platformNames[i], out a) || a == null || !Digest(a.sha256) || a.size <= 1024 || a.size > 150L * 1024 * 1024 || a.url != expectedUrls[i]) throw new IOException("Invalid paired launcher asset."); }
   LauncherAsset selected = release.platforms["windows-x86_64"];
-  if (selected.size < 100000 || selected.size > 128L * 1024 * 1024) throw new IOException("Windows launcher exceeds update limits.");
+  if (selected.size < 100000 || selected.size > LauncherUpdateMaxBytes) throw new IOException("Windows launcher exceeds update limits.");
   if (release.features == null || release.features.Length < 1 || release.features.Length > 64) throw new IOException("Invalid launcher features.");
   foreach (string feature in release.features) if (feature == null || feature.Length > 80) throw new IOException("Invalid launcher feature.");
   // The payload hash lets a later advert with the same version be told apart by content.

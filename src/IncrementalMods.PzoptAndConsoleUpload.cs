@@ -626,7 +626,7 @@ namespace ElvaLio
                 // not change between runs.
                 old.Sort((a, b) => { int x = File.GetLastWriteTimeUtc(b).CompareTo(File.GetLastWriteTimeUtc(a)); return x == 0 ? String.CompareOrdinal(b, a) : x; });
                 // Keeps the current report plus the two newest older ones.
-                for (int i = 2; i < old.Count; i++)
+                for (int i = HsErrKeep - 1; i < old.Count; i++)
                 {
                     try { File.Delete(old[i]); }
                     catch (Exception) { }

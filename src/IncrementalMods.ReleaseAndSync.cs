@@ -146,7 +146,7 @@ namespace ElvaLio
             EnsureGameClosed();
             WithVerifiedManifest(root, status, delegate(string manifest)
             {
-                IncrementalMods.Pack pack = Parse(manifest, Path.Combine(root, "mods"));
+                Pack pack = Parse(manifest, Path.Combine(root, "mods"));
                 var ids = new List<string>();
                 foreach (var item in pack.items) ids.Add(item.id);
                 Action<string, int> showTop = delegate(string message, int percent)
@@ -190,7 +190,7 @@ namespace ElvaLio
         /// an unreadable receipt, a foreign release id, a stale Steam record, or a recorded top folder that no
         /// longer exists answers false and the caller falls through to the normal synchronization.
         /// </summary>
-        public static bool ReceiptIsCurrent(string root, IncrementalMods.ReleaseDescriptor release)
+        public static bool ReceiptIsCurrent(string root, ReleaseDescriptor release)
         {
             if (release == null || release.manifestSize < 1 || release.manifestSize > 67108864L
                 || !Digest(release.manifestSha256) || !Digest(release.release)) return false;
